@@ -540,7 +540,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
                 }
 
                 var neighbor = document.GetElement(neighborId);
-                if (neighbor is not null && ElementClassification.IsCouplingElement(neighbor, allowFittingFallback: true))
+                if (neighbor is not null && ElementClassification.IsCouplingElement(neighbor, matchCouplingInFamilyName: true))
                 {
                     return true;
                 }

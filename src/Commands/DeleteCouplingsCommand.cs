@@ -430,7 +430,7 @@ internal sealed class DeleteCouplingsCommand : IExternalCommand
             return false;
 
         // The family must also be recognised as a coupling.
-        return ElementClassification.IsCouplingElement(instance, strictFamilyName: true);
+        return ElementClassification.IsCouplingElement(instance, matchCouplingInFamilyName: true);
     }
 
     private static List<Connector> GetConnectorPair(Element element)

@@ -266,7 +266,7 @@ internal sealed class BendGroupService
             return true;
         }
 
-        return ElementClassification.IsCouplingElement(element, includeHarnessCoupling: true);
+        return ElementClassification.IsCouplingElement(element, matchCouplingInFamilyName: true);
     }
 
     private static string? TryGetParameterString(Element element, string parameterName)
