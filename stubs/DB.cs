@@ -438,6 +438,22 @@ namespace Autodesk.Revit.DB
 
         internal IEnumerable<ElementId> OverriddenIds => _overrides.Keys;
         internal bool Shows(ElementId id) => VisibleIds == null || VisibleIds.Contains(id);
+
+        /// <summary>Ids shown while a temporary isolate is on; null when none is.</summary>
+        public HashSet<ElementId> TemporaryIsolatedIds { get; private set; }
+
+        public void IsolateElementsTemporary(ICollection<ElementId> ids)
+        {
+            Document?.RequireOpenTransaction("IsolateElementsTemporary");
+            TemporaryIsolatedIds = new HashSet<ElementId>(ids);
+        }
+
+        public void ConvertTemporaryHideIsolateToPermanent()
+        {
+            Document?.RequireOpenTransaction("ConvertTemporaryHideIsolateToPermanent");
+            if (TemporaryIsolatedIds != null) VisibleIds = TemporaryIsolatedIds;
+            TemporaryIsolatedIds = null;
+        }
     }
 
     public class View3D : View

@@ -231,3 +231,9 @@ namespace Autodesk.Revit.DB.Electrical
         }
     }
 }
+
+namespace Autodesk.Revit.DB.Plumbing
+{
+    /// <summary>Stand-in pipe: a straight MEP curve.</summary>
+    public class Pipe : MEPCurve { }
+}

@@ -149,7 +149,7 @@ internal sealed class CheckBendLengthsCommand : IExternalCommand
         string? elongationNotice = null;
         if (elongationEnabled)
         {
-            ElongationWriteResult elongationResult = ElongationService.WriteElongationToElements(
+            int elongationResult = ElongationService.WriteElongationToElements(
                 document,
                 elongationWriteTargets,
                 settings.ElongationParameterName);

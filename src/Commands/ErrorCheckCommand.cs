@@ -52,7 +52,7 @@ namespace alleBex.BendId.Integration.Commands
                 return Result.Cancelled;
             }
 
-            BendGroupingResult grouping = new BendGroupService().Build(document, viewSeedIds);
+            BendGroupResult grouping = new BendGroupService().Build(document, viewSeedIds);
             IReadOnlyList<BendGroup> groups = grouping.Groups;
             if (groups.Count == 0)
             {

@@ -41,7 +41,7 @@ internal sealed class ViewBendsCommand : IExternalCommand
         var runIdName = settings.EffectiveRunIdParameterName;
         var maxFeet = settings.EffectiveMaxLengthFeet;
 
-        var result = BendViewer.ShowBendsInCurrentView(document, uiDocument, settings.ParameterName, runIdName, maxFeet, toggleMode: true, settings);
+        var result = BendViewer.ShowBendsInCurrentView(document, uiDocument, settings.ParameterName, runIdName, maxFeet, offerCreateWhenEmpty: true, settings);
         if (result != BendViewerResult.CreateRequested)
         {
             return Result.Succeeded;

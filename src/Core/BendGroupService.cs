@@ -9,6 +9,7 @@ internal sealed class BendGroup
 {
     public IReadOnlyCollection<ElementId> ElementIds { get; set; } = Array.Empty<ElementId>();
     public int RunOrder { get; set; }
+    public bool IsComplete { get; set; }
 }
 
 internal sealed class BendGroupResult
@@ -84,7 +85,8 @@ internal sealed class BendGroupService
                 bendGroups.Add(new BendGroup
                 {
                     ElementIds = component,
-                    RunOrder = componentRunOrder
+                    RunOrder = componentRunOrder,
+                    IsComplete = true
                 });
                 continue;
             }

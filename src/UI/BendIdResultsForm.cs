@@ -707,7 +707,7 @@ namespace alleBex.BendId.Integration.UI
         private static string StripFromFirstNumber(string text)
         {
             int index = text.IndexOfAny(['0', '1', '2', '3', '4', '5', '6', '7', '8', '9']);
-            string stripped = index >= 0 ? text[..index] : text;
+            string stripped = index >= 0 ? text.Substring(0, index) : text;
             return stripped.Replace("\r", " ").Replace("\n", " ").Trim();
         }
 

@@ -11,6 +11,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using alleBex.BendId.Integration.Core;
 using System.Windows.Forms;
+using View = Autodesk.Revit.DB.View;
 
 namespace alleBex.BendId.Integration.UI;
 
