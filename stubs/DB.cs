@@ -191,6 +191,7 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public BuiltInCategory BuiltInCategory { get; }
 
+        public static Category GetCategory(Document document, BuiltInCategory builtIn) => Of(builtIn);
         internal static Category Of(BuiltInCategory builtIn) => builtIn switch
         {
             BuiltInCategory.OST_Conduit => new Category(builtIn, "Conduits"),

@@ -6,7 +6,6 @@ internal enum BendViewerResult
     Closed,
     CreateRequested,
     DataChanged,
-    SelectionApplied,
 }
 
 /// <summary>One bend's row in the results grid: its id, stock length, elongation, run ids and element ids.</summary>

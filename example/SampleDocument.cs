@@ -1,0 +1,42 @@
+// The host's part: a stand-in document with conduit runs, each two conduits joined by a 90-degree
+// elbow through their connectors. Run 1 carries bend id B1; the other runs have none yet.
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+
+internal static class SampleDocument
+{
+    public static Document Build(int runs, out List<ElementId> elementIds)
+    {
+        var document = new Document();
+        document.ActiveView = document.Add(new View { Name = "Level 1" });
+        var fittings = Category.GetCategory(document, BuiltInCategory.OST_ConduitFitting);
+        var elbow = document.Add(new FamilySymbol { Name = "Conduit Elbow", Category = fittings, Family = document.Add(new Family { Name = "Conduit Elbow", Category = fittings }) });
+        document.Add(new FamilySymbol { Name = "Conduit Union", Category = fittings, Family = document.Add(new Family { Name = "Conduit Union", Category = fittings }) });
+        elementIds = new List<ElementId>();
+        using var transaction = new Transaction(document, "Sample runs");
+        transaction.Start();
+        for (int run = 0; run < runs; run++)
+        {
+            double z = run * 2;
+            var first = Conduit.Create(document, ElementId.InvalidElementId, new XYZ(0, 0, z), new XYZ(8, 0, z), ElementId.InvalidElementId);
+            var bend = new FamilyInstance(elbow, new XYZ(8, 0, z));
+            bend.AddPort(XYZ.Zero, new XYZ(-1, 0, 0), 0.375 / 12);
+            bend.AddPort(new XYZ(1, 1, 0), new XYZ(0, 1, 0), 0.375 / 12);
+            bend.AddParameter("Bend Radius", StorageType.Double, 1.0);
+            bend.AddParameter("Angle", StorageType.Double, Math.PI / 2);
+            document.Add(bend);
+            var second = Conduit.Create(document, ElementId.InvalidElementId, new XYZ(9, 1, z), new XYZ(9, 6, z), ElementId.InvalidElementId);
+            first.ConnectorManager.Lookup(1).ConnectTo(bend.MEPModel.ConnectorManager.Lookup(0));
+            bend.MEPModel.ConnectorManager.Lookup(1).ConnectTo(second.ConnectorManager.Lookup(0));
+            foreach (Element element in new Element[] { first, bend, second })
+            {
+                element.AddParameter("alleBex_CustomId", StorageType.String, run == 0 ? "B1" : "");
+                element.AddParameter("eE_ConduitRun_Id", StorageType.String, "R" + (run + 1));
+                elementIds.Add(element.Id);
+            }
+        }
+        transaction.Commit();
+        document.ChangeLog.Clear();
+        return document;
+    }
+}
