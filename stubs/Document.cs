@@ -126,7 +126,7 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector(Document document, ElementId viewId)
         {
             var view = document.GetElement(viewId) as View;
-            _elements = document.Elements.Where(e => !(e is View) && !(e is ElementType) && (view == null || view.Shows(e.Id))).ToList();
+            _elements = document.Elements.Where(e => !(e is View) && !(e is ElementType) && !(e is Family) && (view == null || view.Shows(e.Id))).ToList();
         }
 
         public FilteredElementCollector(Document document, ICollection<ElementId> ids)

@@ -34,9 +34,12 @@ namespace Autodesk.Revit.UI
 
         public UIDocument ActiveUIDocument { get; }
 
-        /// <summary>Registers a pane under its id, as the host does for an add-in at startup.</summary>
-        public void RegisterDockablePane(DockablePaneId id, string title, object content) =>
-            _panes[id.Guid] = new DockablePane(title, content);
+        internal void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
+        {
+            var data = new DockablePaneProviderData();
+            provider.SetupDockablePane(data);
+            _panes[id.Guid] = new DockablePane(title, data.FrameworkElement);
+        }
 
         public DockablePane GetDockablePane(DockablePaneId id) => _panes.TryGetValue(id.Guid, out var pane) ? pane : null;
     }
@@ -48,21 +51,61 @@ namespace Autodesk.Revit.UI
         public Selection.Selection Selection { get; }
     }
 
+    /// <summary>An add-in's start class, which the host calls once when it loads the add-in.</summary>
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    /// <summary>What the add-in's start sees of the host: here the registration of dockable panes.</summary>
+    public class UIControlledApplication
+    {
+        private readonly UIApplication _application;
+        public UIControlledApplication(UIApplication application) { _application = application; }
+        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) =>
+            _application.RegisterDockablePane(id, title, provider);
+    }
+
+    public interface IDockablePaneProvider
+    {
+        void SetupDockablePane(DockablePaneProviderData data);
+    }
+
+    /// <summary>The pane's content; a WinForms control here, as the stand-in host has no WPF.</summary>
+    public class DockablePaneProviderData
+    {
+        public System.Windows.Forms.Control FrameworkElement { get; set; }
+    }
+
     public class DockablePaneId
     {
         public DockablePaneId(Guid guid) { Guid = guid; }
         public Guid Guid { get; }
     }
 
+    /// <summary>Shows its content in a modeless window; closing the window hides the pane.</summary>
     public class DockablePane
     {
-        internal DockablePane(string title, object content) { Title = title; Content = content; }
+        private System.Windows.Forms.Form _window;
+        internal DockablePane(string title, System.Windows.Forms.Control content) { Title = title; Content = content; }
         public string Title { get; }
-        public object Content { get; }
-        private bool _shown;
-        public bool IsShown() => _shown;
-        public void Show() => _shown = true;
-        public void Hide() => _shown = false;
+        public System.Windows.Forms.Control Content { get; }
+        public bool IsShown() => _window is { Visible: true };
+
+        public void Show()
+        {
+            if (_window == null)
+            {
+                _window = new System.Windows.Forms.Form { Text = Title, ClientSize = Content.PreferredSize };
+                Content.Dock = System.Windows.Forms.DockStyle.Fill;
+                _window.Controls.Add(Content);
+                _window.FormClosing += (_, e) => { e.Cancel = true; _window.Hide(); };
+            }
+            _window.Show();
+        }
+
+        public void Hide() => _window?.Hide();
     }
 
     public interface IExternalEventHandler

@@ -1,0 +1,23 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace alleBex.BendId.Integration.Tests;
+
+/// <summary>Opens the example's sample document as the host would, with the given elements selected.</summary>
+internal static class Host
+{
+    public static UIApplication Open(int runs, out List<ElementId> ids, params string[] windowAnswers)
+    {
+        TaskDialog.Shown.Clear();
+        TaskDialog.Answers.Clear();
+        var application = new UIApplication(SampleDocument.Build(runs, out ids));
+        application.ActiveUIDocument.Selection.SetElementIds(ids);
+        WindowAnswers.Start(windowAnswers);
+        return application;
+    }
+
+    public static string Text(this Element element, string name) => element.LookupParameter(name)?.AsString() ?? "";
+}
