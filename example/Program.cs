@@ -8,6 +8,7 @@ var document = SampleDocument.Build(2, out var ids);
 
 var uiApplication = new UIApplication(document);
 uiApplication.ActiveUIDocument.Selection.SetElementIds(ids);
+uiApplication.ActiveUIDocument.Selection.Picks.AddRange(ids);
 var addInTypes = System.Reflection.Assembly.Load("alleBex.BendId.Integration").GetTypes();
 // As Revit does when it loads the add-in, its start class is called first.
 foreach (var start in addInTypes.Where(t => typeof(IExternalApplication).IsAssignableFrom(t)))

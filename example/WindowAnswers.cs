@@ -1,6 +1,6 @@
 // The host's part: answers the WinForms windows that a command opens. Each window is recorded with
-// its longer texts and grid rows; a button whose text is the next answer is clicked, or else the
-// window is closed.
+// its longer texts and grid rows; the next answers type into it, check its boxes and click a
+// button named by them, or else the window is closed.
 using System.Windows.Forms;
 
 internal static class WindowAnswers
@@ -44,16 +44,41 @@ internal static class WindowAnswers
             foreach (DataGridView grid in controls.OfType<DataGridView>())
                 foreach (DataGridViewRow row in grid.Rows)
                     Seen.Add("  row: " + string.Join(" | ", row.Cells.Cast<DataGridViewCell>().Select(cell => cell.FormattedValue)));
-            ButtonBase? button = Answers.Count > 0 ? controls.OfType<ButtonBase>().FirstOrDefault(b => b.Text.Replace("&", "") == Answers.Peek()) : null;
-            if (button == null)
+            if (!Answer(form, controls)) form.Close();
+        }
+    }
+
+    // Takes the answers meant for this window: "=text" types into its first text box, a check box
+    // or radio button is checked, and a button is clicked, which ends the window's turn.
+    private static bool Answer(Form form, List<Control> controls)
+    {
+        bool answered = false;
+        while (Answers.Count > 0)
+        {
+            string answer = Answers.Peek();
+            if (answer.StartsWith("=") && controls.OfType<TextBox>().FirstOrDefault() is { } textBox)
             {
-                form.Close();
+                textBox.Text = Answers.Dequeue().Substring(1);
+                Seen.Add("  typed: " + textBox.Text);
+                answered = true;
                 continue;
             }
+
+            ButtonBase? button = controls.OfType<ButtonBase>().FirstOrDefault(b => b.Text.Replace("&", "") == answer);
+            if (button == null) return answered;
             Seen.Add("  clicked: " + Answers.Dequeue());
-            if (button is Button pushButton) pushButton.PerformClick();
-            else ((CheckBox)button).Checked = true;
+            if (button is Button pushButton)
+            {
+                pushButton.PerformClick();
+                return true;
+            }
+
+            if (button is CheckBox checkBox) checkBox.Checked = true;
+            else ((RadioButton)button).Checked = true;
+            answered = true;
         }
+
+        return answered;
     }
 
     private static IEnumerable<Control> Flatten(Control control)

@@ -182,8 +182,9 @@ namespace Autodesk.Revit.UI.Selection
     }
 
     /// <summary>
-    /// The document's selected ids. A pick returns the selected elements that the filter allows, in
-    /// order (each single pick takes the next one), or throws OperationCanceledException when none is left.
+    /// The document's selected ids. A pick returns the elements that the user would click (Picks, set
+    /// by the host; else the selected ones) that the filter allows, in order (each single pick takes
+    /// the next one), or throws OperationCanceledException when none is left.
     /// </summary>
     public class Selection
     {
@@ -192,6 +193,9 @@ namespace Autodesk.Revit.UI.Selection
         private int _nextPick;
 
         internal Selection(Document document) { _document = document; }
+
+        /// <summary>The elements that the user clicks when a command asks for a pick, in order.</summary>
+        public List<ElementId> Picks { get; } = new();
 
         /// <summary>Where a PointOnElement pick lands, per element; else the element's location.</summary>
         public Dictionary<ElementId, XYZ> PickPoints { get; } = new();
@@ -219,7 +223,7 @@ namespace Autodesk.Revit.UI.Selection
         }
 
         private List<Reference> Allowed(ISelectionFilter filter) =>
-            _ids.Select(_document.GetElement)
+            (Picks.Count > 0 ? Picks : _ids).Select(_document.GetElement)
                 .Where(e => e != null && (filter == null || filter.AllowElement(e)))
                 .Select(e => new Reference(e) { GlobalPoint = PickPoints.TryGetValue(e.Id, out var p) ? p : PointOf(e) })
                 .ToList();

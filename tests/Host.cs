@@ -15,6 +15,7 @@ internal static class Host
         TaskDialog.Answers.Clear();
         var application = new UIApplication(SampleDocument.Build(runs, out ids));
         application.ActiveUIDocument.Selection.SetElementIds(ids);
+        application.ActiveUIDocument.Selection.Picks.AddRange(ids);
         WindowAnswers.Start(windowAnswers);
         return application;
     }

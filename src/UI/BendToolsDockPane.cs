@@ -25,6 +25,7 @@ internal sealed class BendToolsDockPane : UserControl, IDockablePaneProvider
         AddTool(buttons, "Color by Bend", ColorByBendCommand.Run);
         AddTool(buttons, "Color by Length", CheckBendLengthsCommand.Run);
         AddTool(buttons, "Clear Colors", ClearColorsCommand.Run);
+        AddTool(buttons, "Adjust Length", AdjustBendLengthCommand.Run);
         AddTool(buttons, "Merge Straight", MergeStraightCommand.Run);
         AddTool(buttons, "Delete Couplings", DeleteCouplingsCommand.Run);
         AddTool(buttons, "Clear Bend Id's", ClearBendIdsCommand.Run);
