@@ -1,5 +1,6 @@
 // The host's part: a stand-in document with conduit runs, each two conduits joined by a 90-degree
-// elbow through their connectors. Run 1 carries bend id B1; the other runs have none yet.
+// elbow through their connectors; in run 2 the first straight is two conduits joined by a coupling.
+// Run 1 carries bend id B1; the other runs have none yet.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 
@@ -11,6 +12,9 @@ internal static class SampleDocument
         document.ActiveView = document.Add(new View { Name = "Level 1" });
         var fittings = Category.GetCategory(document, BuiltInCategory.OST_ConduitFitting);
         var elbow = document.Add(new FamilySymbol { Name = "Conduit Elbow", Category = fittings, Family = document.Add(new Family { Name = "Conduit Elbow", Category = fittings }) });
+        var couplingFamily = document.Add(new Family { Name = "Conduit Coupling", Category = fittings });
+        couplingFamily.AddParameter("Part Type", StorageType.Integer, 13, builtIn: BuiltInParameter.FAMILY_CONTENT_PART_TYPE);
+        var coupling = document.Add(new FamilySymbol { Name = "Conduit Coupling", Category = fittings, Family = couplingFamily });
         document.Add(new FamilySymbol { Name = "Conduit Union", Category = fittings, Family = document.Add(new Family { Name = "Conduit Union", Category = fittings }) });
         elementIds = new List<ElementId>();
         using var transaction = new Transaction(document, "Sample runs");
@@ -28,7 +32,20 @@ internal static class SampleDocument
             var second = Conduit.Create(document, ElementId.InvalidElementId, new XYZ(9, 1, z), new XYZ(9, 6, z), ElementId.InvalidElementId);
             first.ConnectorManager.Lookup(1).ConnectTo(bend.MEPModel.ConnectorManager.Lookup(0));
             bend.MEPModel.ConnectorManager.Lookup(1).ConnectTo(second.ConnectorManager.Lookup(0));
-            foreach (Element element in new Element[] { first, bend, second })
+            var pieces = new List<Element> { first, bend, second };
+            if (run == 1)
+            {
+                // The first straight becomes 0 to 3.95 and 4.05 to 8, joined by a coupling at 4.
+                ((LocationCurve)first.Location).Curve = Line.CreateBound(new XYZ(4.05, 0, z), new XYZ(8, 0, z));
+                var start = Conduit.Create(document, ElementId.InvalidElementId, new XYZ(0, 0, z), new XYZ(3.95, 0, z), ElementId.InvalidElementId);
+                var joint = document.Add(new FamilyInstance(coupling, new XYZ(4, 0, z)));
+                joint.AddPort(new XYZ(-0.05, 0, 0), new XYZ(-1, 0, 0), 0.375 / 12);
+                joint.AddPort(new XYZ(0.05, 0, 0), new XYZ(1, 0, 0), 0.375 / 12);
+                start.ConnectorManager.Lookup(1).ConnectTo(joint.MEPModel.ConnectorManager.Lookup(0));
+                joint.MEPModel.ConnectorManager.Lookup(1).ConnectTo(first.ConnectorManager.Lookup(0));
+                pieces.InsertRange(0, new Element[] { start, joint });
+            }
+            foreach (Element element in pieces)
             {
                 element.AddParameter("alleBex_CustomId", StorageType.String, run == 0 ? "B1" : "");
                 element.AddParameter("eE_ConduitRun_Id", StorageType.String, "R" + (run + 1));

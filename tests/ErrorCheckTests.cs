@@ -14,10 +14,10 @@ public class ErrorCheckTests
 
         Assert.Equal(Result.Succeeded, ErrorCheckCommand.Run(application));
 
-        Assert.Contains(WindowAnswers.Seen, line => line.Contains("Missing bend id | " + string.Join(", ", ids.Skip(3).Select(id => id.Value))));
+        Assert.Contains(WindowAnswers.Seen, line => line.Contains("Missing bend id | " + string.Join(", ", ids.Skip(5).Select(id => id.Value))));
         var view = application.ActiveUIDocument.Document.ActiveView;
         Assert.Equal(0, view.GetElementOverrides(ids[0]).ProjectionLineColor.Red);
-        Assert.Equal(0, view.GetElementOverrides(ids[3]).ProjectionLineColor.Blue);
+        Assert.Equal(0, view.GetElementOverrides(ids[5]).ProjectionLineColor.Blue);
     }
 
     [Theory]
@@ -30,9 +30,9 @@ public class ErrorCheckTests
         using (var transaction = new Transaction(document, "Ids"))
         {
             transaction.Start();
-            document.GetElement(ids[3]).LookupParameter("alleBex_CustomId").Set(secondRunFirstId);
-            document.GetElement(ids[4]).LookupParameter("alleBex_CustomId").Set(secondRunOtherIds);
-            document.GetElement(ids[5]).LookupParameter("alleBex_CustomId").Set(secondRunOtherIds);
+            document.GetElement(ids[5]).LookupParameter("alleBex_CustomId").Set(secondRunFirstId);
+            document.GetElement(ids[6]).LookupParameter("alleBex_CustomId").Set(secondRunOtherIds);
+            document.GetElement(ids[7]).LookupParameter("alleBex_CustomId").Set(secondRunOtherIds);
             transaction.Commit();
         }
 

@@ -8,7 +8,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using alleBex.BendId.Integration.Core;
-using alleBex.BendId.Integration.Models;
 
 namespace alleBex.BendId.Integration.Commands
 {

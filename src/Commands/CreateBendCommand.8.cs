@@ -14,7 +14,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using alleBex.BendId.Integration.Core;
-using alleBex.BendId.Integration.Dialogs;
 using alleBex.BendId.Integration.Selection;
 
 namespace alleBex.BendId.Integration.Commands;

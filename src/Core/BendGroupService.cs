@@ -365,3 +365,13 @@ internal sealed class BendGroupService
         return pipeCount >= 1 && fittingCount == 0;
     }
 }
+
+/// <summary>
+/// What CreateBendCommand carries while claiming picked bend groups: each element's group, and the
+/// keys (smallest id value) of the groups already claimed.
+/// </summary>
+internal struct ClaimedBendGroupState
+{
+    public Dictionary<ElementId, IReadOnlyCollection<ElementId>> groupByElement;
+    public HashSet<long> claimedGroupKeys;
+}
