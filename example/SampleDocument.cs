@@ -15,7 +15,9 @@ internal static class SampleDocument
         var couplingFamily = document.Add(new Family { Name = "Conduit Coupling", Category = fittings });
         couplingFamily.AddParameter("Part Type", StorageType.Integer, 13, builtIn: BuiltInParameter.FAMILY_CONTENT_PART_TYPE);
         var coupling = document.Add(new FamilySymbol { Name = "Conduit Coupling", Category = fittings, Family = couplingFamily });
-        document.Add(new FamilySymbol { Name = "Conduit Union", Category = fittings, Family = document.Add(new Family { Name = "Conduit Union", Category = fittings }) });
+        var unionFamily = document.Add(new Family { Name = "Conduit Union", Category = fittings });
+        unionFamily.AddParameter("Part Type", StorageType.Integer, 13, builtIn: BuiltInParameter.FAMILY_CONTENT_PART_TYPE);
+        document.Add(new FamilySymbol { Name = "Conduit Union", Category = fittings, Family = unionFamily });
         elementIds = new List<ElementId>();
         using var transaction = new Transaction(document, "Sample runs");
         transaction.Start();

@@ -12,6 +12,7 @@ namespace Autodesk.Revit.DB
 
         public Document(string title = "Stand-in Project") { Title = title; Create = new Creation.Document(this); }
 
+        public ApplicationServices.Application Application { get; } = new ApplicationServices.Application();
         public string Title { get; set; }
         public string PathName { get; set; } = "";
         public bool IsModified { get; private set; }
@@ -66,6 +67,8 @@ namespace Autodesk.Revit.DB
             (element as MEPCurve)?.ConnectorManager?.Items ?? (IEnumerable<Connector>)(element as FamilyInstance)?.MEPModel?.ConnectorManager?.Items ?? new List<Connector>();
 
         public void Regenerate() { foreach (var e in _elements.Values) e.SyncConnectors(); }
+
+        public bool IsModifiable => OpenTransaction != null;
 
         internal void RequireOpenTransaction(string what)
         {
@@ -240,5 +243,15 @@ namespace Autodesk.Revit.Creation
             ports[1].ConnectTo(connector2);
             return union;
         }
+    }
+}
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    /// <summary>The stand-in host's version, as the add-in logs it.</summary>
+    public class Application
+    {
+        public string VersionNumber => "Stand-in";
+        public string VersionBuild => typeof(Application).Assembly.GetName().Version.ToString();
     }
 }

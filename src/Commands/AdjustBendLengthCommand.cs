@@ -1432,6 +1432,12 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
         }
     }
 
+    /// <summary>True when any element of the group is among the picked ids; Optimize Run uses it to keep only picked runs.</summary>
+    internal static bool GroupContainsAnyPickedElement(IEnumerable<ElementId> groupElementIds, ISet<ElementId> pickedIds)
+    {
+        return groupElementIds.Any(pickedIds.Contains);
+    }
+
     private static ConnectorSet GetConnectors(Element element)
     {
         return ConnectorUtility.GetConnectors(element);

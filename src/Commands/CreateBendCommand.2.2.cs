@@ -322,7 +322,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
                     var resolved = cachedIds.FirstOrDefault(id => document.GetElement(id) != null);
                     return resolved != null
                            && groupByElement.TryGetValue(resolved, out var freshGroup)
-                           && claimedGroupKeys.Add(freshGroup.First().StableId())
+                           && claimedGroupKeys.Add(freshGroup.First().Value)
                         ? freshGroup
                         : null;
                 }
@@ -390,9 +390,9 @@ internal sealed partial class CreateBendCommand : IExternalCommand
         var validationShortStraightItems = new List<string>();
         var elongationEnabled = ElongationService.IsEnabled(settings);
         var measureLengthService = new BendLengthService();
-        var measurementByGroup = new Dictionary<BendGroup, (double LengthFeet, double ElongationFeet)>();
+        var measurementByGroup = new Dictionary<Core.BendGroup, (double LengthFeet, double ElongationFeet)>();
 
-        (double lengthFeet, double elongationFeet) EffectiveMeasurement(BendGroup group)
+        (double lengthFeet, double elongationFeet) EffectiveMeasurement(Core.BendGroup group)
         {
             if (measurementByGroup.TryGetValue(group, out var cached))
             {
@@ -400,7 +400,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
             }
             var lengthFeet = ElongationService.CalculateAuditLengthFeet(document, group.ElementIds, settings, measureLengthService);
             var elongationFeet = elongationEnabled
-                ? ElongationService.CalculateElongationFeet(document, group.ElementIds, settings)
+                ? ElongationService.CalculateGroupElongationInches(document, group.ElementIds, settings)
                 : 0.0;
             measurementByGroup[group] = (lengthFeet, elongationFeet);
             return (lengthFeet, elongationFeet);

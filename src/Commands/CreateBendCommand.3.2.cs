@@ -16,7 +16,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
         Document document,
         BendGroupResult groupResult,
         IReadOnlyCollection<ElementId> expandedIds,
-        Func<BendGroup, (double Degrees, double Inches)> measureGroup,
+        Func<Core.BendGroup, (double Degrees, double Inches)> measureGroup,
         double maxFeet,
         string runIdParameterName)
     {
@@ -70,7 +70,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
                     continue;
                 }
 
-                var (material, size, diameterFeet) = GetConduitSummaryInfo(document, conduit);
+                var (material, size, diameterFeet) = DescribeConduit(document, conduit);
                 var (groupDegrees, groupInches) = measureGroup(group);
                 var groupFeet = ElongationService.ToStockLengthFeet(groupDegrees, groupInches);
                 var groupSticks = maxFeet > 0
@@ -90,7 +90,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
                 {
                     foreach (var id in group.ElementIds)
                     {
-                        var info = GetRunIdInfo(document.GetElement(id), runIdParameterName);
+                        var info = TryReadParameter(document.GetElement(id), runIdParameterName);
                         if (info is not null)
                         {
                             runRow.RunId = info;
@@ -138,7 +138,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
 
                 if (adjacent is not null)
                 {
-                    var (material, size, diameterFeet) = GetConduitSummaryInfo(document, adjacent);
+                    var (material, size, diameterFeet) = DescribeConduit(document, adjacent);
                     RowFor(material, size, diameterFeet).CouplingCount++;
                     if (conduitRunOrders.TryGetValue(adjacent.Id, out var runOrder) &&
                         runRowsByOrder.TryGetValue(runOrder, out var runRow))

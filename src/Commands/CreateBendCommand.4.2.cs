@@ -174,6 +174,26 @@ namespace alleBex.BendId.Integration.Commands
         /// coupling. When no allocation fits every run, the constraint is left
         /// without shared allocations.
         /// </summary>
+        // Length held inside group g of a run: its elbows and the straights between them, from the
+        // first elbow's segment (2 * Start - 1) to the last one's (2 * End - 1).
+        private static double GroupContentFeet(MultiBendModel model, MultiBendPlanConstraint constraint, int group)
+        {
+            (int start, int end) = constraint.Groups[group];
+            double contentFeet = 0.0;
+            for (int index = 2 * start - 1; index <= 2 * end - 1; index++)
+            {
+                contentFeet += model.Segments[index].LengthFeet;
+            }
+
+            return contentFeet;
+        }
+
+        // The most content that group g holds in any run of the family.
+        private static double WorstGroupContentFeet(IEnumerable<MultiBendModel> models, MultiBendPlanConstraint constraint, int group)
+        {
+            return models.Max(model => GroupContentFeet(model, constraint, group));
+        }
+
         private static void ComputeSharedAllocations(
             IReadOnlyList<MultiBendModel> models,
             MultiBendPlanConstraint constraint,

@@ -318,7 +318,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
         return null;
     }
 
-    internal static string FormatOptimizeRunSummaryLine(OptimizeRunSummaryRow row)
+    internal static string FormatSummaryRow(OptimizeRunSummaryRow row)
     {
         return $"material='{row.Material}' size={row.Size} sticks={row.StickCount} " +
                $"linearFt={row.LinearFeet.ToString("0.###", CultureInfo.InvariantCulture)} " +
@@ -351,7 +351,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
         Conduit conduit)
     {
         string typeName = document.GetElement(conduit.GetTypeId())?.Name ?? "Conduit";
-        double lengthFeet = conduit.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH)?.AsDouble() ?? 0.0;
+        double lengthFeet = conduit.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM)?.AsDouble() ?? 0.0;
         string lengthText = lengthFeet > 0.0
             ? LengthText.FormatFeetAsFractionalInches(lengthFeet)
             : "?";

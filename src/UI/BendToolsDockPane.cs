@@ -25,6 +25,8 @@ internal sealed class BendToolsDockPane : UserControl, IDockablePaneProvider
         AddTool(buttons, "Color by Bend", ColorByBendCommand.Run);
         AddTool(buttons, "Color by Length", CheckBendLengthsCommand.Run);
         AddTool(buttons, "Clear Colors", ClearColorsCommand.Run);
+        AddTool(buttons, "Optimize Run", CreateBendCommand.Run);
+        AddTool(buttons, "Align Bends", AlignBendsCommand.Run);
         AddTool(buttons, "Adjust Length", AdjustBendLengthCommand.Run);
         AddTool(buttons, "Merge Straight", MergeStraightCommand.Run);
         AddTool(buttons, "Delete Couplings", DeleteCouplingsCommand.Run);
