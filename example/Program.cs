@@ -4,7 +4,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
 string name = args.Length > 0 ? args[0] : "ColorByBend";
-var document = SampleDocument.Build(2, out var ids);
+var document = SampleDocument.Build(4, out var ids);
 
 var uiApplication = new UIApplication(document);
 uiApplication.ActiveUIDocument.Selection.SetElementIds(ids);

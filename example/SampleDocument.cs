@@ -1,6 +1,7 @@
 // The host's part: a stand-in document with conduit runs, each two conduits joined by a 90-degree
 // elbow through their connectors; in run 2 the first straight is two conduits joined by a coupling.
-// Run 1 carries bend id B1; the other runs have none yet.
+// Runs 3 and 4 turn twice: in run 3 a coupling joins the two bends, run 4 is one bend of two
+// elbows. Run 1 carries bend id B1; the other runs have none yet.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 
@@ -24,29 +25,7 @@ internal static class SampleDocument
         for (int run = 0; run < runs; run++)
         {
             double z = run * 2;
-            var first = Conduit.Create(document, ElementId.InvalidElementId, new XYZ(0, 0, z), new XYZ(8, 0, z), ElementId.InvalidElementId);
-            var bend = new FamilyInstance(elbow, new XYZ(8, 0, z));
-            bend.AddPort(XYZ.Zero, new XYZ(-1, 0, 0), 0.375 / 12);
-            bend.AddPort(new XYZ(1, 1, 0), new XYZ(0, 1, 0), 0.375 / 12);
-            bend.AddParameter("Bend Radius", StorageType.Double, 1.0);
-            bend.AddParameter("Angle", StorageType.Double, Math.PI / 2);
-            document.Add(bend);
-            var second = Conduit.Create(document, ElementId.InvalidElementId, new XYZ(9, 1, z), new XYZ(9, 6, z), ElementId.InvalidElementId);
-            first.ConnectorManager.Lookup(1).ConnectTo(bend.MEPModel.ConnectorManager.Lookup(0));
-            bend.MEPModel.ConnectorManager.Lookup(1).ConnectTo(second.ConnectorManager.Lookup(0));
-            var pieces = new List<Element> { first, bend, second };
-            if (run == 1)
-            {
-                // The first straight becomes 0 to 3.95 and 4.05 to 8, joined by a coupling at 4.
-                ((LocationCurve)first.Location).Curve = Line.CreateBound(new XYZ(4.05, 0, z), new XYZ(8, 0, z));
-                var start = Conduit.Create(document, ElementId.InvalidElementId, new XYZ(0, 0, z), new XYZ(3.95, 0, z), ElementId.InvalidElementId);
-                var joint = document.Add(new FamilyInstance(coupling, new XYZ(4, 0, z)));
-                joint.AddPort(new XYZ(-0.05, 0, 0), new XYZ(-1, 0, 0), 0.375 / 12);
-                joint.AddPort(new XYZ(0.05, 0, 0), new XYZ(1, 0, 0), 0.375 / 12);
-                start.ConnectorManager.Lookup(1).ConnectTo(joint.MEPModel.ConnectorManager.Lookup(0));
-                joint.MEPModel.ConnectorManager.Lookup(1).ConnectTo(first.ConnectorManager.Lookup(0));
-                pieces.InsertRange(0, new Element[] { start, joint });
-            }
+            List<Element> pieces = run < 2 ? OneBend(document, elbow, coupling, z, run == 1) : TwoBends(document, elbow, coupling, z, run == 2);
             foreach (Element element in pieces)
             {
                 element.AddParameter("alleBex_CustomId", StorageType.String, run == 0 ? "B1" : "");
@@ -58,4 +37,84 @@ internal static class SampleDocument
         document.ChangeLog.Clear();
         return document;
     }
+
+    // Runs 1 and 2: 0 to 8 along x, an elbow, then 1 to 6 along y. With a coupling, the first
+    // straight is 0 to 3.95 and 4.05 to 8, joined by a coupling at 4 (listed first).
+    private static List<Element> OneBend(Document document, FamilySymbol elbow, FamilySymbol coupling, double z, bool withCoupling)
+    {
+        var first = Straight(document, new XYZ(0, 0, z), new XYZ(8, 0, z));
+        var bend = Elbow(document, elbow, first, new XYZ(8, 0, z));
+        var second = Straight(document, new XYZ(9, 1, z), new XYZ(9, 6, z));
+        Connect(bend, 1, second, 0);
+        var pieces = new List<Element> { first, bend, second };
+        if (withCoupling)
+        {
+            var start = Straight(document, new XYZ(0, 0, z), new XYZ(3.95, 0, z));
+            ((LocationCurve)first.Location).Curve = Line.CreateBound(new XYZ(4.05, 0, z), new XYZ(8, 0, z));
+            pieces.InsertRange(0, new Element[] { start, Coupling(document, coupling, start, first) });
+        }
+        return pieces;
+    }
+
+    // Runs 3 and 4: 2 feet up to an elbow, 0 to 3 along x (two conduits joined by a coupling in
+    // run 3), an elbow, and 1 more foot along y: two bends joined by a coupling, or one bend of two.
+    private static List<Element> TwoBends(Document document, FamilySymbol elbow, FamilySymbol coupling, double z, bool withCoupling)
+    {
+        var tail = Straight(document, new XYZ(-1, -3, z), new XYZ(-1, -1, z));
+        var firstBend = Elbow(document, elbow, tail, new XYZ(-1, -1, z), new XYZ(0, 1, 0), new XYZ(1, 0, 0));
+        var pieces = new List<Element> { tail, firstBend };
+        var straight = Straight(document, new XYZ(0, 0, z), new XYZ(withCoupling ? 1.5 : 3, 0, z));
+        Connect(firstBend, 1, straight, 0);
+        pieces.Add(straight);
+        if (withCoupling)
+        {
+            var rest = Straight(document, new XYZ(1.6, 0, z), new XYZ(3, 0, z));
+            pieces.Add(Coupling(document, coupling, straight, rest));
+            pieces.Add(straight = rest);
+        }
+        var secondBend = Elbow(document, elbow, straight, new XYZ(3, 0, z));
+        var last = Straight(document, new XYZ(4, 1, z), new XYZ(4, 2, z));
+        Connect(secondBend, 1, last, 0);
+        pieces.Add(secondBend);
+        pieces.Add(last);
+        return pieces;
+    }
+
+    private static Conduit Straight(Document document, XYZ start, XYZ end) =>
+        Conduit.Create(document, ElementId.InvalidElementId, start, end, ElementId.InvalidElementId);
+
+    // A 90-degree elbow (radius 1) at the end of the conduit before it, turning from inDirection to outDirection.
+    private static FamilyInstance Elbow(Document document, FamilySymbol symbol, Conduit before, XYZ at, XYZ? inDirection = null, XYZ? outDirection = null)
+    {
+        inDirection ??= new XYZ(1, 0, 0);
+        outDirection ??= new XYZ(0, 1, 0);
+        var bend = new FamilyInstance(symbol, at);
+        bend.AddPort(XYZ.Zero, inDirection.Negate(), 0.375 / 12);
+        bend.AddPort(inDirection + outDirection, outDirection, 0.375 / 12);
+        bend.AddParameter("Bend Radius", StorageType.Double, 1.0);
+        bend.AddParameter("Angle", StorageType.Double, Math.PI / 2);
+        document.Add(bend);
+        Connect(before, 1, bend, 0);
+        return bend;
+    }
+
+    // A coupling 0.1 feet long in the gap between two conduits in line.
+    private static FamilyInstance Coupling(Document document, FamilySymbol symbol, Conduit left, Conduit right)
+    {
+        XYZ leftEnd = ((LocationCurve)left.Location).Curve.GetEndPoint(1), rightStart = ((LocationCurve)right.Location).Curve.GetEndPoint(0);
+        var joint = document.Add(new FamilyInstance(symbol, (leftEnd + rightStart) / 2));
+        joint.AddPort(leftEnd - joint.LocationPoint(), (leftEnd - rightStart).Normalize(), 0.375 / 12);
+        joint.AddPort(rightStart - joint.LocationPoint(), (rightStart - leftEnd).Normalize(), 0.375 / 12);
+        Connect(left, 1, joint, 0);
+        Connect(joint, 1, right, 0);
+        return joint;
+    }
+
+    private static XYZ LocationPoint(this Element element) => ((LocationPoint)element.Location).Point;
+
+    private static void Connect(Element from, int fromIndex, Element to, int toIndex) =>
+        Ports(from).Lookup(fromIndex).ConnectTo(Ports(to).Lookup(toIndex));
+
+    private static ConnectorManager Ports(Element element) =>
+        element is MEPCurve curve ? curve.ConnectorManager : ((FamilyInstance)element).MEPModel.ConnectorManager;
 }

@@ -28,6 +28,8 @@ internal sealed class BendToolsDockPane : UserControl, IDockablePaneProvider
         AddTool(buttons, "Optimize Run", CreateBendCommand.Run);
         AddTool(buttons, "Align Bends", AlignBendsCommand.Run);
         AddTool(buttons, "Adjust Length", AdjustBendLengthCommand.Run);
+        AddTool(buttons, "Merge Bends", MergeBendsCommand.Run);
+        AddTool(buttons, "Split Bend", SplitBendCommand.Run);
         AddTool(buttons, "Merge Straight", MergeStraightCommand.Run);
         AddTool(buttons, "Delete Couplings", DeleteCouplingsCommand.Run);
         AddTool(buttons, "Clear Bend Id's", ClearBendIdsCommand.Run);
