@@ -19,6 +19,11 @@ internal static class SampleDocument
         var unionFamily = document.Add(new Family { Name = "Conduit Union", Category = fittings });
         unionFamily.AddParameter("Part Type", StorageType.Integer, 13, builtIn: BuiltInParameter.FAMILY_CONTENT_PART_TYPE);
         document.Add(new FamilySymbol { Name = "Conduit Union", Category = fittings, Family = unionFamily });
+        // The bend id is a project text parameter bound to conduits and conduit fittings.
+        var categories = new CategorySet();
+        categories.Insert(Category.GetCategory(document, BuiltInCategory.OST_Conduit));
+        categories.Insert(fittings);
+        document.ParameterBindings.Insert(new ExternalDefinition("alleBex_CustomId", SpecTypeId.String.Text), new InstanceBinding(categories));
         elementIds = new List<ElementId>();
         using var transaction = new Transaction(document, "Sample runs");
         transaction.Start();

@@ -30,13 +30,15 @@ internal static class WindowAnswers
             Application.DoEvents();
             if (Answers.Count > 0) OnTick(null, EventArgs.Empty);
         }
+
+        Application.DoEvents();
     }
 
+    // Only the newest visible window is answered: a dialog opened from another one comes first.
     private static void OnTick(object? sender, EventArgs e)
     {
-        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+        foreach (Form form in Application.OpenForms.Cast<Form>().Where(form => form.Visible).Reverse().Take(1).ToList())
         {
-            if (!form.Visible) continue;
             List<Control> controls = Flatten(form).ToList();
             Seen.Add("window: " + form.Text);
             foreach (Label label in controls.OfType<Label>().Where(label => label.Text.Length > 20))
@@ -69,7 +71,8 @@ internal static class WindowAnswers
             Seen.Add("  clicked: " + Answers.Dequeue());
             if (button is Button pushButton)
             {
-                pushButton.PerformClick();
+                // Clicked from the message loop, not this tick, so a dialog it opens is answered too.
+                form.BeginInvoke(new Action(pushButton.PerformClick));
                 return true;
             }
 

@@ -33,6 +33,21 @@ public class CreateBendTests
     }
 
     [Fact]
+    public void OptimizeRunKeepsADebugLogThatCanBeExported()
+    {
+        var application = Host.Open(2, out _, "Continue");
+        string path = Path.GetTempFileName();
+
+        CreateBendCommand.Run(application);
+
+        Assert.True(DiagnosticsLogger.TryExport(path));
+        string log = File.ReadAllText(path);
+        Assert.Contains("=== Optimize Run Started ===", log);
+        Assert.Contains("Options: max=10'", log);
+        File.Delete(path);
+    }
+
+    [Fact]
     public void OptimizeRunCancelledChangesNothing()
     {
         var application = Host.Open(1, out _);

@@ -1,4 +1,6 @@
+using alleBex.BendId.Integration.Commands;
 using alleBex.BendId.Integration.Core;
+using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
 using Xunit;
 
@@ -28,5 +30,18 @@ public class SettingsTests
         Assert.Equal(1.25, loaded.ElongationFixedValueInches);
         Assert.True(loaded.EnableBendColoring);
         Assert.Equal("<eE_ConduitRun_Id>", BendIdSettingsStorage.Load(new Document()).Prefix);
+    }
+
+    [Theory]
+    [InlineData("Apply", 12.0)]
+    [InlineData("Cancel", 10.0)]
+    public void TheSettingsButtonOpensTheSettingsAndApplySavesThem(string button, double expectedStockLengthFeet)
+    {
+        var application = Host.Open(2, out _, "⚙", "=12'", button, "Cancel");
+
+        Assert.Equal(Result.Cancelled, CreateBendIdsCommand.Run(application));
+
+        Assert.Contains("window: Native Bend Settings", WindowAnswers.Seen);
+        Assert.Equal(expectedStockLengthFeet, BendIdSettingsStorage.Load(application.ActiveUIDocument.Document).EffectiveMaxLengthFeet);
     }
 }
