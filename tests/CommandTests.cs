@@ -52,6 +52,22 @@ public class CommandTests
     }
 
     [Fact]
+    public void ViewBendsWithoutIdsOffersToCreateThemAndOkCreatesThem()
+    {
+        var application = Host.Open(1, out var ids, "OK", "Continue");
+        var document = application.ActiveUIDocument.Document;
+        using (var transaction = new Transaction(document, "Clear"))
+        {
+            transaction.Start();
+            ids.ForEach(id => document.GetElement(id).LookupParameter("alleBex_CustomId").Set(""));
+            transaction.Commit();
+        }
+
+        Assert.Equal(Result.Succeeded, ViewBendsCommand.Run(application));
+        Assert.Equal("R1-1", document.GetElement(ids[2]).Text("alleBex_CustomId"));
+    }
+
+    [Fact]
     public void SnoopElementShowsThePickedElement()
     {
         var application = Host.Open(1, out var ids);

@@ -20,6 +20,16 @@ public class ErrorCheckTests
         Assert.Equal(0, view.GetElementOverrides(ids[5]).ProjectionLineColor.Blue);
     }
 
+    [Fact]
+    public void TheCheckedRowsAreSelectedOnApply()
+    {
+        var application = Host.Open(2, out var ids, "", "Apply");
+
+        ErrorCheckCommand.Run(application);
+
+        Assert.Equal(ids.Skip(5).Select(id => id.Value), application.ActiveUIDocument.Selection.GetElementIds().Select(id => id.Value));
+    }
+
     [Theory]
     [InlineData("B2", "B3", "Incomplete or mixed bend id")]
     [InlineData("B1", "B1", "Disconnected")]
