@@ -1,4 +1,4 @@
-// The host's part: builds a stand-in document with two conduit runs (SampleDocument), selects them, runs the
+// The host's part: builds a stand-in document with four conduit runs (SampleDocument), selects them, runs the
 // command named on the command line as Revit would (Execute) and prints what changed.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -7,8 +7,12 @@ string name = args.Length > 0 ? args[0] : "ColorByBend";
 var document = SampleDocument.Build(4, out var ids);
 
 var uiApplication = new UIApplication(document);
-uiApplication.ActiveUIDocument.Selection.SetElementIds(ids);
-uiApplication.ActiveUIDocument.Selection.Picks.AddRange(ids);
+// "picks:1007,1008" selects and picks only those elements; else all are selected and picked.
+var picked = args.Skip(1).Where(arg => arg.StartsWith("picks:"))
+    .SelectMany(arg => arg.Substring(6).Split(',')).Select(id => new ElementId(long.Parse(id))).ToList();
+if (picked.Count == 0) picked = ids;
+uiApplication.ActiveUIDocument.Selection.SetElementIds(picked);
+uiApplication.ActiveUIDocument.Selection.Picks.AddRange(picked);
 var addInTypes = System.Reflection.Assembly.Load("alleBex.BendId.Integration").GetTypes();
 // As Revit does when it loads the add-in, its start class is called first.
 foreach (var start in addInTypes.Where(t => typeof(IExternalApplication).IsAssignableFrom(t)))
@@ -24,9 +28,9 @@ if (type == null)
 // Later arguments answer what the command asks: one that names a TaskDialogResult (CommandLink1,
 // Yes, ...) answers the next task dialog; each window that opens is printed with its grid rows,
 // then a button whose text is the next other argument is clicked, or else the window is closed.
-foreach (string arg in args.Skip(1))
+foreach (string arg in args.Skip(1).Where(arg => !arg.StartsWith("picks:")))
     if (Enum.TryParse(arg, out TaskDialogResult answer)) TaskDialog.Answers.Enqueue(answer);
-WindowAnswers.Start(args.Skip(1).Where(arg => !Enum.TryParse(arg, out TaskDialogResult _)));
+WindowAnswers.Start(args.Skip(1).Where(arg => !arg.StartsWith("picks:") && !Enum.TryParse(arg, out TaskDialogResult _)));
 
 string message = "";
 var command = (IExternalCommand)Activator.CreateInstance(type, true);

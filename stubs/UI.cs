@@ -184,13 +184,15 @@ namespace Autodesk.Revit.UI.Selection
     /// <summary>
     /// The document's selected ids. A pick returns the elements that the user would click (Picks, set
     /// by the host; else the selected ones) that the filter allows, in order (each single pick takes
-    /// the next one), or throws OperationCanceledException when none is left.
+    /// the next one), or throws OperationCanceledException when none is left. A multiple pick that is
+    /// asked again with the same prompt is cancelled, as a user would press Esc, not click the same again.
     /// </summary>
     public class Selection
     {
         private readonly Document _document;
         private List<ElementId> _ids = new();
         private int _nextPick;
+        private string _lastMultiplePrompt;
 
         internal Selection(Document document) { _document = document; }
 
@@ -202,7 +204,7 @@ namespace Autodesk.Revit.UI.Selection
 
         public ICollection<ElementId> GetElementIds() => _ids.ToList();
 
-        public void SetElementIds(ICollection<ElementId> ids) { _ids = ids.ToList(); _nextPick = 0; }
+        public void SetElementIds(ICollection<ElementId> ids) { _ids = ids.ToList(); _nextPick = 0; _lastMultiplePrompt = null; }
 
         public Reference PickObject(ObjectType objectType, string prompt) => PickObject(objectType, null, prompt);
 
@@ -218,7 +220,8 @@ namespace Autodesk.Revit.UI.Selection
         public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter filter, string prompt)
         {
             var allowed = Allowed(filter);
-            if (allowed.Count == 0) throw new Exceptions.OperationCanceledException("Pick cancelled: " + prompt);
+            if (allowed.Count == 0 || prompt == _lastMultiplePrompt) throw new Exceptions.OperationCanceledException("Pick cancelled: " + prompt);
+            _lastMultiplePrompt = prompt;
             return allowed;
         }
 
