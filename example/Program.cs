@@ -8,6 +8,7 @@ var document = SampleDocument.Build(4, out var ids);
 
 var uiApplication = new UIApplication(document);
 // "picks:1007,1008" selects and picks only those elements; else all are selected and picked.
+var answers = args.Skip(1).Where(arg => !arg.StartsWith("picks:")).ToList();
 var picked = args.Skip(1).Where(arg => arg.StartsWith("picks:"))
     .SelectMany(arg => arg.Substring(6).Split(',')).Select(id => new ElementId(long.Parse(id))).ToList();
 if (picked.Count == 0) picked = ids;
@@ -28,9 +29,9 @@ if (type == null)
 // Later arguments answer what the command asks: one that names a TaskDialogResult (CommandLink1,
 // Yes, ...) answers the next task dialog; each window that opens is printed with its grid rows,
 // then a button whose text is the next other argument is clicked, or else the window is closed.
-foreach (string arg in args.Skip(1).Where(arg => !arg.StartsWith("picks:")))
+foreach (string arg in answers)
     if (Enum.TryParse(arg, out TaskDialogResult answer)) TaskDialog.Answers.Enqueue(answer);
-WindowAnswers.Start(args.Skip(1).Where(arg => !arg.StartsWith("picks:") && !Enum.TryParse(arg, out TaskDialogResult _)));
+WindowAnswers.Start(answers.Where(arg => !Enum.TryParse(arg, out TaskDialogResult _)));
 
 string message = "";
 var command = (IExternalCommand)Activator.CreateInstance(type, true);

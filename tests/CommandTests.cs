@@ -56,12 +56,7 @@ public class CommandTests
     {
         var application = Host.Open(1, out var ids, "OK", "Continue");
         var document = application.ActiveUIDocument.Document;
-        using (var transaction = new Transaction(document, "Clear"))
-        {
-            transaction.Start();
-            ids.ForEach(id => document.GetElement(id).LookupParameter("alleBex_CustomId").Set(""));
-            transaction.Commit();
-        }
+        Host.ClearBendIds(document, ids);
 
         Assert.Equal(Result.Succeeded, ViewBendsCommand.Run(application));
         Assert.Equal("R1-1", document.GetElement(ids[2]).Text("alleBex_CustomId"));

@@ -17,12 +17,7 @@ public class CreateBendTests
     {
         var application = Host.Open(2, out var ids, "Continue");
         var document = application.ActiveUIDocument.Document;
-        using (var transaction = new Transaction(document, "No ids"))
-        {
-            transaction.Start();
-            foreach (var id in ids) document.GetElement(id).LookupParameter("alleBex_CustomId").Set("");
-            transaction.Commit();
-        }
+        Host.ClearBendIds(document, ids);
 
         Assert.Equal(Result.Succeeded, CreateBendCommand.Run(application));
 

@@ -20,5 +20,14 @@ internal static class Host
         return application;
     }
 
+    /// <summary>Empties the bend id of the given elements, as in a document whose bends have no ids yet.</summary>
+    public static void ClearBendIds(Document document, IEnumerable<ElementId> ids)
+    {
+        using var transaction = new Transaction(document, "No ids");
+        transaction.Start();
+        foreach (var id in ids) document.GetElement(id).LookupParameter("alleBex_CustomId").Set("");
+        transaction.Commit();
+    }
+
     public static string Text(this Element element, string name) => element.LookupParameter(name)?.AsString() ?? "";
 }
