@@ -34,7 +34,6 @@ internal sealed class BendToolsDockPane : UserControl, IDockablePaneProvider
         AddTool(buttons, "Delete Couplings", DeleteCouplingsCommand.Run);
         AddTool(buttons, "Clear Bend Id's", ClearBendIdsCommand.Run);
         AddTool(buttons, "Snoop Element", SnoopElementCommand.Run);
-        AddTool(buttons, "Settings", application => BendIdSettingsCommand.Run(application));
         Controls.Add(buttons);
         Size = new System.Drawing.Size(200, 32 * buttons.Controls.Count + 8);
     }
