@@ -14,6 +14,8 @@ var picked = args.Skip(1).Where(arg => arg.StartsWith("picks:"))
 if (picked.Count == 0) picked = ids;
 uiApplication.ActiveUIDocument.Selection.SetElementIds(picked);
 uiApplication.ActiveUIDocument.Selection.Picks.AddRange(picked);
+// As the host has the data-profile add-in loaded (here its stand-in, stubs/DataProfile), with one fabrication list.
+alleBex.Core.Revit.Integration.API.FieldColumnNames["fabrication"] = ("ALLEBEX Fabrication", new[] { "alleBex_CustomId", "eE_ConduitRun_Id" });
 var addInTypes = System.Reflection.Assembly.Load("alleBex.BendId.Integration").GetTypes();
 // As Revit does when it loads the add-in, its start class is called first.
 foreach (var start in addInTypes.Where(t => typeof(IExternalApplication).IsAssignableFrom(t)))

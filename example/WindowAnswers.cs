@@ -50,8 +50,9 @@ internal static class WindowAnswers
         }
     }
 
-    // Takes the answers meant for this window: "=text" types into its first text box, a check box
-    // or radio button is checked, and a button is clicked, which ends the window's turn.
+    // Takes the answers meant for this window: "=text" types into its first text box, a tab page's
+    // text selects it, "check:N" checks row N of the visible grid, a check box or radio button is
+    // checked, and a visible button is clicked, which ends the window's turn.
     private static bool Answer(Form form, List<Control> controls)
     {
         bool answered = false;
@@ -66,7 +67,23 @@ internal static class WindowAnswers
                 continue;
             }
 
-            ButtonBase? button = controls.OfType<ButtonBase>().FirstOrDefault(b => b.Text.Replace("&", "") == answer);
+            if (controls.OfType<TabPage>().FirstOrDefault(page => page.Text == answer) is { } tab)
+            {
+                ((TabControl)tab.Parent).SelectedTab = tab;
+                Seen.Add("  tab: " + Answers.Dequeue());
+                answered = true;
+                continue;
+            }
+
+            if (answer.StartsWith("check:") && controls.OfType<DataGridView>().FirstOrDefault(grid => grid.Visible) is { } checkGrid)
+            {
+                checkGrid.Rows[int.Parse(answer.Substring(6)) - 1].Cells[0].Value = true;
+                Seen.Add("  checked: row " + Answers.Dequeue().Substring(6));
+                answered = true;
+                continue;
+            }
+
+            ButtonBase? button = controls.OfType<ButtonBase>().FirstOrDefault(b => b.Visible && b.Text.Replace("&", "") == answer);
             if (button == null) return answered;
             Seen.Add("  clicked: " + Answers.Dequeue());
             if (button is Button pushButton)
