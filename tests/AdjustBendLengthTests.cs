@@ -18,6 +18,27 @@ public class AdjustBendLengthTests
         Assert.Contains("Final length: 9.5'", TaskDialog.Shown.Last());
     }
 
+    // Run 2 (ids 3 to 7: conduit, coupling, conduit, elbow, conduit): the coupling at x = 4 lies
+    // between conduits of 3.95', so lengthening one end by 5' would slide it past one of them.
+    [Theory]
+    [InlineData(new[] { 7, 5, 6 })]
+    [InlineData(new[] { 3 })]
+    public void OneEndStopsTheCouplingBeforeTheNextFitting(int[] picks)
+    {
+        var application = Host.Open(2, out var ids, "Change length by (+/-)", "=5'",
+            "Adjust end - Select a stationary end; the opposite end moves to reach the target.", "OK");
+        var selection = application.ActiveUIDocument.Selection;
+        selection.SetElementIds(picks.Select(index => ids[index]).ToList());
+        selection.Picks.Clear();
+        selection.Picks.AddRange(picks.Select(index => ids[index]));
+
+        Assert.Equal(Result.Succeeded, AdjustBendLengthCommand.Run(application));
+
+        Assert.Contains("encountered a fitting", TaskDialog.Shown.Last());
+        double couplingX = ((Autodesk.Revit.DB.LocationPoint)application.ActiveUIDocument.Document.GetElement(ids[4]).Location).Point.X;
+        Assert.InRange(couplingX, 0, 8);
+    }
+
     [Fact]
     public void AChangeBelowZeroLengthIsRefusedAndNothingMoves()
     {

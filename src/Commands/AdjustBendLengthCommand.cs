@@ -149,7 +149,7 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
 
         bool limited = false;
         bool adjusted = form.UseOneEndMethod
-            ? TryAdjustOneEnd(document, uiDocument, terminalConduits, deltaFeet)
+            ? TryAdjustOneEnd(document, uiDocument, terminalConduits, deltaFeet, out limited)
             : TryAdjustEqually(document, terminalConduits, deltaFeet, out limited);
         if (!adjusted)
         {
@@ -335,7 +335,7 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
 
         bool limited = false;
         bool adjusted = form.UseOneEndMethod
-            ? TryAdjustStraightOneEnd(document, uiDocument, selectedGroup, terminalConduits, deltaFeet)
+            ? TryAdjustStraightOneEnd(document, uiDocument, selectedGroup, terminalConduits, deltaFeet, out limited)
             : TryAdjustEqually(document, terminalConduits, deltaFeet, out limited);
         if (!adjusted)
         {
@@ -633,8 +633,9 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
         return Result.Succeeded;
     }
 
-    private static bool TryAdjustStraightOneEnd(Document document, UIDocument uiDocument, BendGroup group, IReadOnlyList<TerminalConduitInfo> terminals, double deltaFeet)
+    private static bool TryAdjustStraightOneEnd(Document document, UIDocument uiDocument, BendGroup group, IReadOnlyList<TerminalConduitInfo> terminals, double deltaFeet, out bool limited)
     {
+        limited = false;
         TerminalConduitInfo stationaryEnd = PickStraightEnd(
             uiDocument,
             group,
@@ -654,6 +655,11 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
                 "Unable to adjust selected end. The moving conduit is too short.");
             return false;
         }
+
+        // A lengthening slides the coupling at the moving end no farther than the next conduit allows.
+        double? slideLimitFeet = deltaFeet < 0D ? GetCouplingSlideLimitFeet(document, movingEnd) : null;
+        limited = slideLimitFeet.HasValue && -deltaFeet > slideLimitFeet.Value;
+        deltaFeet = limited ? -slideLimitFeet.Value : deltaFeet;
 
         using Transaction transaction = new(document, "Adjust Length One End");
         transaction.Start();
@@ -1108,8 +1114,9 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
         return true;
     }
 
-    private static bool TryAdjustOneEnd(Document document, UIDocument uiDocument, IReadOnlyList<TerminalConduitInfo> terminalConduits, double deltaFeet)
+    private static bool TryAdjustOneEnd(Document document, UIDocument uiDocument, IReadOnlyList<TerminalConduitInfo> terminalConduits, double deltaFeet, out bool limited)
     {
+        limited = false;
         ElementId stationaryId = PickStationaryEnd(uiDocument, terminalConduits.Select(item => item.ElementId).ToHashSet());
         if (stationaryId is null)
         {
@@ -1130,6 +1137,11 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
                 "Unable to adjust selected end. The moving conduit is too short.");
             return false;
         }
+
+        // A lengthening slides the coupling at the moving end no farther than the next conduit allows.
+        double? slideLimitFeet = deltaFeet < 0D ? GetCouplingSlideLimitFeet(document, movingEnd) : null;
+        limited = slideLimitFeet.HasValue && -deltaFeet > slideLimitFeet.Value;
+        deltaFeet = limited ? -slideLimitFeet.Value : deltaFeet;
 
         using Transaction transaction = new(document, "Adjust Length One End");
         transaction.Start();
