@@ -1,7 +1,8 @@
 // The host's part: a stand-in document with conduit runs, each two conduits joined by a 90-degree
 // elbow through their connectors; in run 2 the first straight is two conduits joined by a coupling.
 // Runs 3 and 4 turn twice: in run 3 a coupling joins the two bends, run 4 is one bend of two
-// elbows. Run 1 carries bend id B1; the other runs have none yet.
+// elbows. Run 5, for the tests, adds a coupling and a third bend to run 3's shape. Run 1 carries
+// bend id B1; the other runs have none yet.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 
@@ -30,7 +31,8 @@ internal static class SampleDocument
         for (int run = 0; run < runs; run++)
         {
             double z = run * 2;
-            List<Element> pieces = run < 2 ? OneBend(document, elbow, coupling, z, run == 1) : TwoBends(document, elbow, coupling, z, run == 2);
+            List<Element> pieces = run < 2 ? OneBend(document, elbow, coupling, z, run == 1) : TwoBends(document, elbow, coupling, z, run != 3);
+            if (run == 4) pieces.AddRange(ThirdBend(document, elbow, coupling, (Conduit)pieces.Last(), z));
             foreach (Element element in pieces)
             {
                 element.AddParameter("alleBex_CustomId", StorageType.String, run == 0 ? "B1" : "");
@@ -83,6 +85,19 @@ internal static class SampleDocument
         pieces.Add(secondBend);
         pieces.Add(last);
         return pieces;
+    }
+
+    // Run 5 (built for five runs or more) is run 3 with a coupling after its last conduit, now 1 to
+    // 1.5 along y, and a third bend: 1.6 to 3 along y, an elbow, and 11 feet along x.
+    private static List<Element> ThirdBend(Document document, FamilySymbol elbow, FamilySymbol coupling, Conduit last, double z)
+    {
+        ((LocationCurve)last.Location).Curve = Line.CreateBound(new XYZ(4, 1, z), new XYZ(4, 1.5, z));
+        var next = Straight(document, new XYZ(4, 1.6, z), new XYZ(4, 3, z));
+        var joint = Coupling(document, coupling, last, next);
+        var bend = Elbow(document, elbow, next, new XYZ(4, 3, z), new XYZ(0, 1, 0), new XYZ(1, 0, 0));
+        var end = Straight(document, new XYZ(5, 4, z), new XYZ(16, 4, z));
+        Connect(bend, 1, end, 0);
+        return new List<Element> { joint, next, bend, end };
     }
 
     private static Conduit Straight(Document document, XYZ start, XYZ end) =>

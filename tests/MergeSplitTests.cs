@@ -25,6 +25,21 @@ public class MergeSplitTests
         Assert.Contains(ids[13], GroupOf(document, ids[9]).ElementIds);
     }
 
+    // Run 5 (ids 20 to 30): bends joined by couplings 23 and 27; the third bend, over the max length, is not picked.
+    [Fact]
+    public void MergeBendsLeavesTheBendsThatWereNotPicked()
+    {
+        var application = Host.Open(5, out var ids);
+        var document = application.ActiveUIDocument.Document;
+        application.ActiveUIDocument.Selection.Picks.RemoveAll(id => !ids.Skip(20).Take(7).Contains(id));
+
+        Assert.Equal(Result.Succeeded, MergeBendsCommand.Run(application));
+
+        Assert.Null(document.GetElement(ids[23]));
+        Assert.NotNull(document.GetElement(ids[27]));
+        Assert.DoesNotContain(document.ChangeLog, change => change.Contains("Conduit Union: created"));
+    }
+
     [Fact]
     public void MergeBendsRefusesBendsThatNoCouplingJoins()
     {

@@ -50,7 +50,7 @@ namespace alleBex.BendId.Integration.Commands
             List<BendGroup> groups = new BendGroupService()
                 .Build(document, expandedIds)
                 .Groups
-                .Where(g => g.IsComplete)
+                .Where(g => g.IsComplete && g.ElementIds.Any(pickedIds.Contains))
                 .ToList();
 
             if (groups.Count < 2)
@@ -127,7 +127,7 @@ namespace alleBex.BendId.Integration.Commands
                         List<BendGroup> mergedGroups = new BendGroupService()
                             .Build(document, ExpandConnectedSupportedElements(document, keptConduitIds))
                             .Groups
-                            .Where(g => g.IsComplete)
+                            .Where(g => g.IsComplete && g.ElementIds.Any(keptConduitIds.Contains))
                             .ToList();
 
                         BendLengthService auditLengthService = new BendLengthService();
