@@ -88,16 +88,18 @@ internal static class SampleDocument
     }
 
     // Run 5 (built for five runs or more) is run 3 with a coupling after its last conduit, now 1 to
-    // 1.5 along y, and a third bend: 1.6 to 3 along y, an elbow, and 11 feet along x.
+    // 1.5 along y, a third bend: 1.6 to 5 along y, an elbow, and 7 feet along x, then a coupling
+    // and an open straight 0.5 feet long.
     private static List<Element> ThirdBend(Document document, FamilySymbol elbow, FamilySymbol coupling, Conduit last, double z)
     {
         ((LocationCurve)last.Location).Curve = Line.CreateBound(new XYZ(4, 1, z), new XYZ(4, 1.5, z));
-        var next = Straight(document, new XYZ(4, 1.6, z), new XYZ(4, 3, z));
+        var next = Straight(document, new XYZ(4, 1.6, z), new XYZ(4, 5, z));
         var joint = Coupling(document, coupling, last, next);
-        var bend = Elbow(document, elbow, next, new XYZ(4, 3, z), new XYZ(0, 1, 0), new XYZ(1, 0, 0));
-        var end = Straight(document, new XYZ(5, 4, z), new XYZ(16, 4, z));
+        var bend = Elbow(document, elbow, next, new XYZ(4, 5, z), new XYZ(0, 1, 0), new XYZ(1, 0, 0));
+        var end = Straight(document, new XYZ(5, 6, z), new XYZ(12, 6, z));
         Connect(bend, 1, end, 0);
-        return new List<Element> { joint, next, bend, end };
+        var open = Straight(document, new XYZ(12.1, 6, z), new XYZ(12.6, 6, z));
+        return new List<Element> { joint, next, bend, end, Coupling(document, coupling, end, open), open };
     }
 
     private static Conduit Straight(Document document, XYZ start, XYZ end) =>

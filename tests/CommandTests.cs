@@ -120,4 +120,17 @@ public class CommandTests
         Assert.Null(document.GetElement(ids[4]));
         Assert.Single(new[] { ids[3], ids[5] }, id => document.GetElement(id) != null);
     }
+
+    [Fact]
+    public void MergeStraightRefusesATrimThatPushesIntoTheNextBend()
+    {
+        var application = Host.Open(5, out var ids);
+        var document = application.ActiveUIDocument.Document;
+        application.ActiveUIDocument.Selection.Picks.RemoveAll(id => id != ids[32]);
+
+        Assert.Equal(Result.Cancelled, MergeStraightCommand.Run(application));
+
+        Assert.NotNull(document.GetElement(ids[32]));
+        Assert.Contains("neighboring bend", TaskDialog.Shown.Single());
+    }
 }

@@ -861,6 +861,12 @@ internal sealed class MergeStraightCommand : IExternalCommand
             return false;
         }
 
+        if (oppositeConduitInfo is not null && !IsSafeTrimSink(document, oppositeConduitInfo, excess, maxFeet))
+        {
+            reason = "trimming the opposite end would push the length into a neighboring bend.";
+            return false;
+        }
+
         var movedFirst = keepLineOld.GetEndPoint(0).DistanceTo(attachment) <=
                           keepLineOld.GetEndPoint(1).DistanceTo(attachment);
 
