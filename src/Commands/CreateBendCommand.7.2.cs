@@ -577,7 +577,8 @@ namespace alleBex.BendId.Integration.Commands
 
         /// <summary>
         /// True when the run's bends, with the end moves (delta1, delta2) applied, still fit the
-        /// max length: a single bend directly, or with a middle coupling that still has room to shift.
+        /// max length: a single bend directly, two bends each with its own end's move, or with a middle
+        /// coupling that still has room to shift.
         /// </summary>
         private static bool IsRunPlanFeasible(
             Document document,
@@ -591,7 +592,9 @@ namespace alleBex.BendId.Integration.Commands
             if (middle == null)
             {
                 CreatedBend? bend = bend1 ?? bend2;
-                return bend == null || bend.LengthFeet + delta1 + delta2 <= maxFeet + LengthToleranceFeet;
+                return bend1 != null && bend2 != null
+                    ? bend1.LengthFeet + delta1 <= maxFeet + LengthToleranceFeet && bend2.LengthFeet + delta2 <= maxFeet + LengthToleranceFeet
+                    : bend == null || bend.LengthFeet + delta1 + delta2 <= maxFeet + LengthToleranceFeet;
             }
             double bend1Feet = (bend1?.LengthFeet ?? 0.0) + delta1;
             double bend2Feet = (bend2?.LengthFeet ?? 0.0) + delta2;

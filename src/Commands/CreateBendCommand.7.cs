@@ -797,17 +797,20 @@ namespace alleBex.BendId.Integration.Commands
         }
 
         // Whether a run would still hold at these prospective end moves: with a middle coupling, its window (bounded by
-        // the bends against the max and by the minimum pieces) must not be empty; without one, the bend plus both moves
+        // the bends against the max and by the minimum pieces) must not be empty; without one, each bend plus its moves
         // must stay at or under the maximum.
         private static bool IsRunPlanFeasible(Document document, PlacedCoupling middle,
             CreatedBend bend1, CreatedBend bend2, double delta1Feet, double delta2Feet, double maxFeet)
         {
             if (middle == null)
             {
-                // The single bend takes both end shifts. An 8.5' bend with moves of 0.6' and 0.8'
-                // fails against a 10' max; with no bend at all, the run passes.
+                // A single bend takes both end shifts. An 8.5' bend with moves of 0.6' and 0.8'
+                // fails against a 10' max; two bends each take their own end's shift; with no bend
+                // at all, the run passes.
                 CreatedBend bend = bend1 ?? bend2;
-                return bend == null || bend.LengthFeet + delta1Feet + delta2Feet <= maxFeet + LengthToleranceFeet;
+                return bend1 != null && bend2 != null
+                    ? bend1.LengthFeet + delta1Feet <= maxFeet + LengthToleranceFeet && bend2.LengthFeet + delta2Feet <= maxFeet + LengthToleranceFeet
+                    : bend == null || bend.LengthFeet + delta1Feet + delta2Feet <= maxFeet + LengthToleranceFeet;
             }
 
             // The same window that FinishMiddle uses, with the prospective end shifts added to the
