@@ -68,7 +68,7 @@ namespace alleBex.BendId.Integration.Commands
                     if (planConstraint.SharedCouplingCount[boundaryIndex] == 2)
                     {
                         double sharedHead = planConstraint.SharedHeadFeet[boundaryIndex];
-                        if (headKeeps[boundaryIndex] + groups[boundaryIndex].FixedLengthFeet + sharedTail > maxFeet + LengthToleranceFeet
+                        if (headKeeps[boundaryIndex] + sharedTail > leftBudget + LengthToleranceFeet
                             || sharedTail + sharedHead + plainMinFeet > straight.LengthFeet + LengthToleranceFeet
                             || sharedHead > rightCapacityFeet + LengthToleranceFeet)
                         {
@@ -86,7 +86,7 @@ namespace alleBex.BendId.Integration.Commands
                     else
                     {
                         double head = straight.LengthFeet - sharedTail;
-                        if (headKeeps[boundaryIndex] + groups[boundaryIndex].FixedLengthFeet + sharedTail > maxFeet + LengthToleranceFeet
+                        if (headKeeps[boundaryIndex] + sharedTail > leftBudget + LengthToleranceFeet
                             || head < 0.5 - LengthToleranceFeet
                             || head > rightCapacityFeet + LengthToleranceFeet)
                         {

@@ -123,10 +123,10 @@ namespace alleBex.BendId.Integration.Commands
                     if (planConstraint.SharedCouplingCount[boundary] == 2)
                     {
                         double sharedHead = planConstraint.SharedHeadFeet[boundary];
-                        // All three tests must pass within LengthToleranceFeet: the left group
-                        // with its head keep and this tail stays within maxFeet, tail, head and
+                        // All three tests must pass within LengthToleranceFeet: the left group's
+                        // head keep and this tail stay within its budget, tail, head and
                         // plainMinFeet fit in the straight, and the head stays within reserveUp.
-                        if (headKeeps[boundary] + groups[boundary].FixedLengthFeet + sharedTail > maxFeet + CreateBendCommand.LengthToleranceFeet
+                        if (headKeeps[boundary] + sharedTail > leftBudget + CreateBendCommand.LengthToleranceFeet
                             || sharedTail + sharedHead + plainMinFeet > straight.LengthFeet + CreateBendCommand.LengthToleranceFeet
                             || sharedHead > reserveUp + CreateBendCommand.LengthToleranceFeet)
                         {
@@ -147,7 +147,7 @@ namespace alleBex.BendId.Integration.Commands
                         // must be at least about 0.5 and no more than reserveUp. Example: a
                         // straight of 6 with a tail of 2.5 gives a head of 3.5.
                         double headAdded = straight.LengthFeet - sharedTail;
-                        if (headKeeps[boundary] + groups[boundary].FixedLengthFeet + sharedTail > maxFeet + CreateBendCommand.LengthToleranceFeet
+                        if (headKeeps[boundary] + sharedTail > leftBudget + CreateBendCommand.LengthToleranceFeet
                             || headAdded < 0.499
                             || headAdded > reserveUp + CreateBendCommand.LengthToleranceFeet)
                         {
