@@ -66,8 +66,6 @@ internal sealed class CreateBendIdsCommand : IExternalCommand
                 return Result.Failed;
             }
 
-            SelectionUtility.ClearSelection(uiDocument);
-
             DiagnosticsLogger.LogDocumentInfo(document);
             DiagnosticsLogger.LogViewInfo(document.ActiveView);
 
@@ -130,6 +128,8 @@ internal sealed class CreateBendIdsCommand : IExternalCommand
                 DiagnosticsLogger.Log("Selection cancelled by user");
                 return Result.Cancelled;
             }
+
+            SelectionUtility.ClearSelection(uiDocument);
 
             BendGroupService groupService = new();
             BendGroupResult groupResult = DiagnosticsLogger.LogOperation(
