@@ -44,4 +44,26 @@ public class SettingsTests
         Assert.Contains("window: Native Bend Settings", WindowAnswers.Seen);
         Assert.Equal(expectedStockLengthFeet, BendIdSettingsStorage.Load(application.ActiveUIDocument.Document).EffectiveMaxLengthFeet);
     }
+
+    [Fact]
+    public void ApplyKeepsTheStoredParameterNamesAndAffixes()
+    {
+        var application = Host.Open(2, out _, "⚙", "=12'", "Apply", "Cancel");
+        var document = application.ActiveUIDocument.Document;
+        var settings = BendIdSettingsStorage.Load(document);
+        settings.WriteLengthEnabled = settings.ElongationEnabled = true;
+        settings.WriteLengthParameterName = settings.ElongationParameterName = "Comments";
+        settings.Prefix = "R1-";
+        settings.Suffix = "<Mark>-A";
+        BendIdSettingsStorage.Save(document, settings);
+
+        CreateBendIdsCommand.Run(application);
+
+        var loaded = BendIdSettingsStorage.Load(document);
+        Assert.Equal(12.0, loaded.EffectiveMaxLengthFeet);
+        Assert.Equal("Comments", loaded.WriteLengthParameterName);
+        Assert.Equal("Comments", loaded.ElongationParameterName);
+        Assert.Equal("R1-", loaded.Prefix);
+        Assert.Equal("<Mark>-A", loaded.Suffix);
+    }
 }

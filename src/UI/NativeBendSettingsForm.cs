@@ -228,14 +228,14 @@ namespace alleBex.BendId.Integration.UI
                 Top = 138,
                 Width = 248,
                 DropDownStyle = ComboBoxStyle.DropDownList,
-                Enabled = settings.WriteLengthEnabled,
-                Text = settings.WriteLengthParameterName ?? string.Empty
+                Enabled = settings.WriteLengthEnabled
             };
             // Items are added in the order given. Duplicates in the list become duplicate entries.
             foreach (var parameter in lengthParameters ?? Array.Empty<string>())
             {
                 _writeLengthParameterComboBox.Items.Add(parameter);
             }
+            _writeLengthParameterComboBox.Text = settings.WriteLengthParameterName ?? string.Empty;
 
             // Keeps the dropdown usable only while the checkbox is checked. Apply then insists on
             // a parameter name only in that same case.
@@ -453,13 +453,13 @@ namespace alleBex.BendId.Integration.UI
                 Left = 296,
                 Top = 84,
                 Width = 248,
-                DropDownStyle = ComboBoxStyle.DropDownList,
-                Text = settings.ElongationParameterName ?? string.Empty
+                DropDownStyle = ComboBoxStyle.DropDownList
             };
             foreach (var parameter in lengthParameters ?? Array.Empty<string>())
             {
                 _elongationParameterComboBox.Items.Add(parameter);
             }
+            _elongationParameterComboBox.Text = settings.ElongationParameterName ?? string.Empty;
             _toolTip.SetToolTip(elongationWorksheetLabel, "Required. Each bend's calculated elongation is written to this parameter (text gets decimal inches; length/number parameters get the value) and kept up to date as bends are edited. A missing parameter is skipped and reported.");
             _toolTip.SetToolTip(_elongationParameterComboBox, "Required. Each bend's calculated elongation is written to this parameter (text gets decimal inches; length/number parameters get the value) and kept up to date as bends are edited. A missing parameter is skipped and reported.");
             elongationControls.Add(_elongationParameterComboBox);
@@ -1083,8 +1083,9 @@ namespace alleBex.BendId.Integration.UI
 
         /// <summary>
         /// Builds a dropdown whose items are the parameter names wrapped in angle brackets, for
-        /// example "&lt;Mark&gt;". A helper opens the list while the text contains "&lt;". The
-        /// initial text is the trimmed stored value, or empty when that value is null or blank.
+        /// example "&lt;Mark&gt;", and whose text can also be typed. A helper opens the list while
+        /// the text contains "&lt;". The initial text is the trimmed stored value, or empty when
+        /// that value is null or blank.
         /// </summary>
         private static ComboBox CreateAffixComboBox(int left, int top, int width, IReadOnlyList<string> items, string? selectedValue)
         {
@@ -1093,7 +1094,7 @@ namespace alleBex.BendId.Integration.UI
                 Left = left,
                 Top = top,
                 Width = width,
-                DropDownStyle = ComboBoxStyle.DropDownList
+                DropDownStyle = ComboBoxStyle.DropDown
             };
 
             foreach (var item in items)

@@ -24,10 +24,12 @@ internal sealed class OptimizeRunSummaryForm : Form
     /// </summary>
     private readonly OptimizeRunResult _result;
     private readonly DataGridView _grid;
+    private Font? _totalFont;
 
     public OptimizeRunSummaryForm(OptimizeRunResult result, bool offerDebugExport, Action? openSettings = null)
     {
         _result = result;
+        Disposed += delegate { _totalFont?.Dispose(); };
         Text = "Optimize Run";
         FormBorderStyle = FormBorderStyle.Sizable;
         StartPosition = FormStartPosition.CenterScreen;
@@ -50,6 +52,7 @@ internal sealed class OptimizeRunSummaryForm : Form
             {
                 settingsButton.Image = settingsImage;
                 settingsButton.ImageAlign = ContentAlignment.MiddleCenter;
+                Disposed += delegate { settingsImage.Dispose(); };
             }
             else
             {
@@ -220,7 +223,7 @@ internal sealed class OptimizeRunSummaryForm : Form
             var totalIndex = _grid.Rows.Add(totalValues.ToArray());
             foreach (DataGridViewCell totalCell in _grid.Rows[totalIndex].Cells)
             {
-                totalCell.Style.Font = new Font(Font, FontStyle.Bold);
+                totalCell.Style.Font = _totalFont ??= new Font(Font, FontStyle.Bold);
             }
         }
 

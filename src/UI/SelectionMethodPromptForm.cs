@@ -54,6 +54,7 @@ internal sealed class SelectionMethodPromptForm : Form
         {
             settingsButton.Image = settingsImage;
             settingsButton.ImageAlign = ContentAlignment.MiddleCenter;
+            Disposed += delegate { settingsImage.Dispose(); };
         }
         else
         {
