@@ -25,7 +25,7 @@ public class MergeSplitTests
         Assert.Contains(ids[13], GroupOf(document, ids[9]).ElementIds);
     }
 
-    // Run 5 (ids 20 to 30): bends joined by couplings 23 and 27; the third bend, over the max length, is not picked.
+    // Run 5 (ids 20 to 32): bends joined by couplings 23 and 27; the third bend, over the max length, is not picked.
     [Fact]
     public void MergeBendsLeavesTheBendsThatWereNotPicked()
     {
