@@ -260,7 +260,7 @@ namespace alleBex.BendId.Integration.Commands
                 foreach (CouplingGroup candidate in endGroups.Where(g => DirectionKey(g.ReferenceAxis) == DirectionKey(direction)))
                 {
                     double candidateKeepFeet = candidate.PlaneStationFeet - bendEnd.DotProduct(candidate.ReferenceAxis);
-                    if (candidateKeepFeet < MinimumConduitLengthFeet || line.Length - candidateKeepFeet < 0.5)
+                    if (candidateKeepFeet < MinimumConduitLengthFeet || line.Length - candidateKeepFeet < MinimumSplitRemainderFeet)
                     {
                         continue;
                     }

@@ -370,7 +370,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
         {
             DiagnosticsLogger.Log($"CreateBend: single-bend split infeasible: keeps={startKeep:0.###}'/{endKeep:0.###}', " +
                 $"requiredKeep>={MinimumConduitLengthFeet:0.###}', " +
-                $"requiredRemainder>={0.5:0.###}', ends={start:0.###}'/{end:0.###}', " +
+                $"requiredRemainder>={MinimumSplitRemainderFeet:0.###}', ends={start:0.###}'/{end:0.###}', " +
                 $"available={topAmount:0.###}'");
             error = "the straight ends are too short to split for the max length.";
             return BendOutcome.Failed;
@@ -431,7 +431,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
             return lengthFeet;
         }
 
-        return Math.Min(targetFeet, lengthFeet - 0.5);
+        return Math.Min(targetFeet, lengthFeet - MinimumSplitRemainderFeet);
     }
 
     private static double StartTerminalReserveFeet(double outerLengthFeet)

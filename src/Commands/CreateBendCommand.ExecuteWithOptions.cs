@@ -40,16 +40,16 @@ internal sealed partial class CreateBendCommand : IExternalCommand
             $"Tolerances: max={maxFeet.ToString("0.###", CultureInfo.InvariantCulture)}' (user), " +
             $"minGap={minGapFeet.ToString("0.###", CultureInfo.InvariantCulture)}' (user), " +
             $"minConduit={MinimumConduitLengthFeet.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
-            $"minSplitRemainder={0.5.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
+            $"minSplitRemainder={MinimumSplitRemainderFeet.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
             $"lengthTolerance={LengthToleranceFeet.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
             $"oneEndMinRemainder={(1.0 / 48.0).ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
             $"minPiece={0.25.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
             $"parallelTolerance={0.999.ToString("0.###", CultureInfo.InvariantCulture)} (internal), " +
-            $"alignStationCluster={0.5.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
-            $"alignCollinear={MinimumConduitLengthFeet.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
-            $"alignAnchorStation={0.01.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
-            $"alignOutlierAdoption={3.0.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
-            $"maximizeMinSlide={(1.0 / 96.0).ToString("0.###", CultureInfo.InvariantCulture)}' (internal)");
+            $"alignStationCluster={AlignBendsCommand.StationClusterToleranceFeet.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
+            $"alignCollinear={AlignBendsCommand.CollinearToleranceFeet.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
+            $"alignAnchorStation={AlignBendsCommand.AnchorStationToleranceFeet.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
+            $"alignOutlierAdoption={AlignBendsCommand.OutlierAdoptionToleranceFeet.ToString("0.###", CultureInfo.InvariantCulture)}' (internal), " +
+            $"maximizeMinSlide={AlignBendsCommand.MaximizeMinimumSlideFeet.ToString("0.###", CultureInfo.InvariantCulture)}' (internal)");
         var settings = BendIdSettingsStorage.Load(document);
         var runs = GroupPickedIntoComponents(document, pickedIds);
         DiagnosticsLogger.Log($"CreateBend: {runs.Count} run(s) picked for processing.");

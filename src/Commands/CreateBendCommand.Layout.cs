@@ -36,7 +36,7 @@ namespace alleBex.BendId.Integration.Commands
             if (!PlanTerminalKeep(segments[0].LengthFeet, GroupBudgetFeet(0) - groups[0].FixedLengthFeet, out headKeeps[0], out bool splitFirst))
             {
                 DiagnosticsLogger.Log($"CreateBend: start keep infeasible: straight={segments[0].LengthFeet:0.###}', budget={GroupBudgetFeet(0) - groups[0].FixedLengthFeet:0.###}', " +
-                    $"requiredKeep>={MinimumConduitLengthFeet:0.###}', requiredRemainder>={0.5:0.###}'");
+                    $"requiredKeep>={MinimumConduitLengthFeet:0.###}', requiredRemainder>={MinimumSplitRemainderFeet:0.###}'");
                 error = "the resulting straight lengths would be too short.";
                 culpritIds.AddRange(segments[0].ElementIds);
                 return null;
@@ -159,7 +159,7 @@ namespace alleBex.BendId.Integration.Commands
                 {
                     DiagnosticsLogger.Log($"CreateBend: end keep infeasible: straight={segments[segments.Count - 1].LengthFeet:0.###}', " +
                         $"budget={GroupBudgetFeet(groups.Count - 1) - groups[groups.Count - 1].FixedLengthFeet - headKeeps[headKeeps.Length - 1]:0.###}', " +
-                        $"requiredKeep>={MinimumConduitLengthFeet:0.###}', requiredRemainder>={0.5:0.###}'");
+                        $"requiredKeep>={MinimumConduitLengthFeet:0.###}', requiredRemainder>={MinimumSplitRemainderFeet:0.###}'");
                     error = "the resulting straight lengths would be too short.";
                     culpritIds.AddRange(segments[segments.Count - 1].ElementIds);
                     return null;
@@ -188,7 +188,7 @@ namespace alleBex.BendId.Integration.Commands
 
         private static bool PlanTerminalKeep(double outerLengthFeet, double budgetFeet, out double keepFeet, out bool requiresSplit)
         {
-            double maximumKeepWithRemainderFeet = budgetFeet - 0.5;
+            double maximumKeepWithRemainderFeet = budgetFeet - MinimumSplitRemainderFeet;
             if (outerLengthFeet <= maximumKeepWithRemainderFeet + LengthToleranceFeet)
             {
                 keepFeet = outerLengthFeet;
@@ -196,7 +196,7 @@ namespace alleBex.BendId.Integration.Commands
                 return keepFeet >= MinimumConduitLengthFeet;
             }
 
-            keepFeet = Math.Min(Math.Min(budgetFeet / 2.0, maximumKeepWithRemainderFeet), outerLengthFeet - 0.5);
+            keepFeet = Math.Min(Math.Min(budgetFeet / 2.0, maximumKeepWithRemainderFeet), outerLengthFeet - MinimumSplitRemainderFeet);
             requiresSplit = true;
             return keepFeet >= MinimumConduitLengthFeet;
         }
@@ -211,9 +211,9 @@ namespace alleBex.BendId.Integration.Commands
             }
 
             keepFeet = budgetFeet;
-            if (outerLengthFeet - keepFeet < 0.5)
+            if (outerLengthFeet - keepFeet < MinimumSplitRemainderFeet)
             {
-                keepFeet = outerLengthFeet - 0.5;
+                keepFeet = outerLengthFeet - MinimumSplitRemainderFeet;
             }
 
             requiresSplit = true;
