@@ -33,7 +33,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
         public XYZ Axis { get; set; } = XYZ.Zero;
         public ElementId Side1ConduitId { get; set; } = ElementId.InvalidElementId;
         public ElementId Side2ConduitId { get; set; } = ElementId.InvalidElementId;
-        public double Side2MinimumFeet { get; set; } = 0.1;
+        public double Side2MinimumFeet { get; set; } = MinimumConduitLengthFeet;
     }
 
     private sealed class CouplingInfo

@@ -1113,7 +1113,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
 
         var baseA = connectors[0].CoordinateSystem?.BasisZ?.Normalize();
         var baseB = connectors[1].CoordinateSystem?.BasisZ?.Normalize();
-        return baseA is not null && baseB is not null && baseA.DotProduct(baseB) < -0.999;
+        return baseA is not null && baseB is not null && baseA.DotProduct(baseB) < -ParallelTolerance;
     }
 
     private static Autodesk.Revit.DB.Electrical.Conduit? GetFarSideConduit(
