@@ -11,7 +11,7 @@ namespace alleBex.BendId.Integration.Commands;
 /// </summary>
 internal static class BendIdSettingsCommand
 {
-    public static Result Run(UIApplication uiApplication, bool showTabId = false, bool activateConductorDetection = false)
+    public static Result Run(UIApplication uiApplication, bool selectIdSettingsTab = false, bool activateConductorDetection = false)
     {
         var document = uiApplication?.ActiveUIDocument?.Document;
         if (document is null)
@@ -22,7 +22,7 @@ internal static class BendIdSettingsCommand
         BendIdSettings settings = BendIdSettingsStorage.Load(document);
         IReadOnlyList<string> allParameters = ParameterNamesCache.GetAllParameterNames(document);
         using var form = new NativeBendSettingsForm(settings, allParameters, ParameterNamesCache.GetTextParameterNames(document), allParameters);
-        if (showTabId)
+        if (selectIdSettingsTab)
         {
             form.SelectIdSettingsTab();
         }

@@ -409,9 +409,9 @@ namespace alleBex.BendId.Integration.Commands
                     continue;
                 }
 
-                Connector oc = GetNearestConnector(owner, point);
+                Connector ownerConnector = GetNearestConnector(owner, point);
                 Connector junctionConnector = GetNearestConnector(other, point);
-                if (oc == null || junctionConnector == null || oc.Origin.DistanceTo(junctionConnector.Origin) <= LengthToleranceFeet)
+                if (ownerConnector == null || junctionConnector == null || ownerConnector.Origin.DistanceTo(junctionConnector.Origin) <= LengthToleranceFeet)
                 {
                     continue;
                 }
@@ -421,12 +421,12 @@ namespace alleBex.BendId.Integration.Commands
                 if (other is FamilyInstance)
                 {
                     mover = other;
-                    translation = oc.Origin - junctionConnector.Origin;
+                    translation = ownerConnector.Origin - junctionConnector.Origin;
                 }
                 else if (owner is FamilyInstance)
                 {
                     mover = owner;
-                    translation = junctionConnector.Origin - oc.Origin;
+                    translation = junctionConnector.Origin - ownerConnector.Origin;
                 }
                 else
                 {
@@ -457,13 +457,13 @@ namespace alleBex.BendId.Integration.Commands
                     continue;
                 }
 
-                Connector oc = GetNearestConnector(owner, point);
+                Connector ownerConnector = GetNearestConnector(owner, point);
                 Connector junctionConnector = GetNearestConnector(other, point);
-                if (oc != null && junctionConnector != null && !oc.IsConnectedTo(junctionConnector))
+                if (ownerConnector != null && junctionConnector != null && !ownerConnector.IsConnectedTo(junctionConnector))
                 {
                     try
                     {
-                        oc.ConnectTo(junctionConnector);
+                        ownerConnector.ConnectTo(junctionConnector);
                     }
                     catch
                     {

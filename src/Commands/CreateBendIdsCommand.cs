@@ -89,7 +89,7 @@ internal sealed class CreateBendIdsCommand : IExternalCommand
                            BendIdSelectionMethod.CurrentView
                        ],
                        settings.SelectionMethod,
-                       () => BendIdSettingsCommand.Run(uiApplication, showTabId: true),
+                       () => BendIdSettingsCommand.Run(uiApplication, selectIdSettingsTab: true),
                        "Bend id settings (target parameter, id format, coloring)"))
             {
                 if (methodPrompt.ShowDialog() != System.Windows.Forms.DialogResult.OK)
