@@ -308,9 +308,9 @@ internal sealed partial class CreateBendCommand : IExternalCommand
     {
         foreach (ElementId memberId in memberIds)
         {
-            if (state.groupByElement.TryGetValue(memberId, out IReadOnlyCollection<ElementId>? group))
+            if (state.GroupByElement.TryGetValue(memberId, out IReadOnlyCollection<ElementId>? group))
             {
-                bool firstClaim = state.claimedGroupKeys.Add(group.Min(id => id.Value));
+                bool firstClaim = state.ClaimedGroupKeys.Add(group.Min(id => id.Value));
                 return firstClaim ? group : null;
             }
         }

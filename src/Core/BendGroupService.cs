@@ -224,7 +224,7 @@ internal sealed class BendGroupService
         }
     }
 
-    private static Autodesk.Revit.DB.ConnectorSet? GetConnectors(Element element)
+    private static ConnectorSet? GetConnectors(Element element)
         => ConnectorUtility.GetConnectors(element);
 
     private static bool IsSupportedElement(Element? element)
@@ -372,6 +372,6 @@ internal sealed class BendGroupService
 /// </summary>
 internal struct ClaimedBendGroupState
 {
-    public Dictionary<ElementId, IReadOnlyCollection<ElementId>> groupByElement;
-    public HashSet<long> claimedGroupKeys;
+    public Dictionary<ElementId, IReadOnlyCollection<ElementId>> GroupByElement;
+    public HashSet<long> ClaimedGroupKeys;
 }

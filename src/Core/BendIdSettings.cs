@@ -10,15 +10,15 @@ internal sealed class BendIdSettings
     public const double DefaultMaxLengthFeet = 10d;
     public const double DefaultElongationRoundingIncrementInches = 0.03125;
 
-    public string ParameterName { get; set; } = "alleBex_CustomId";
-    public string RunIdParameterName { get; set; } = "eE_ConduitRun_Id";
+    public string ParameterName { get; set; } = DefaultTargetParameterName;
+    public string RunIdParameterName { get; set; } = DefaultRunIdParameterName;
     public string Prefix { get; set; } = "<eE_ConduitRun_Id>";
     public string Suffix { get; set; } = string.Empty;
     public double LengthCheckThresholdFeet { get; set; } = 10d;
-    public double LengthCheckFullToleranceFeet { get; set; } = 0.005208333333333333;
+    public double LengthCheckFullToleranceFeet { get; set; } = DefaultLengthCheckFullToleranceFeet;
     public bool MergeStraightLengthCheckEnabled { get; set; } = true;
     public bool ColorByLengthCheckStraightsEnabled { get; set; } = true;
-    public double OptimizeRunMaxLengthFeet { get; set; } = 10d;
+    public double OptimizeRunMaxLengthFeet { get; set; } = DefaultMaxLengthFeet;
     public double OptimizeRunMinCouplingGapFeet { get; set; } = 1d;
     public bool OptimizeRunAlignCouplingsEnabled { get; set; } = true;
     public bool OptimizeRunColorBendsEnabled { get; set; } = true;

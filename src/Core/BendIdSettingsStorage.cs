@@ -98,7 +98,7 @@ namespace alleBex.BendId.Integration.Core
             settings.RunIdParameterName = GetStringValue(entity, schema, RunIdParameterNameField);
             if (string.IsNullOrWhiteSpace(settings.RunIdParameterName))
             {
-                settings.RunIdParameterName = "eE_ConduitRun_Id";
+                settings.RunIdParameterName = BendIdSettings.DefaultRunIdParameterName;
             }
             settings.Prefix = GetStringValue(entity, schema, PrefixField);
             settings.Suffix = GetStringValue(entity, schema, SuffixField);
@@ -211,8 +211,8 @@ namespace alleBex.BendId.Integration.Core
             settings.OverwriteExisting = overwriteField != null && entity.Get<bool>(overwriteField);
 
             // Elongation settings
-            Field kField = schema.GetField(ElongationEnabledField);
-            settings.ElongationEnabled = kField != null && entity.Get<bool>(kField);
+            Field elongationEnabledField = schema.GetField(ElongationEnabledField);
+            settings.ElongationEnabled = elongationEnabledField != null && entity.Get<bool>(elongationEnabledField);
             settings.ElongationParameterName = GetStringValue(entity, schema, ElongationParameterNameField);
 
             ElongationMethod elongationMethod;
@@ -266,7 +266,7 @@ namespace alleBex.BendId.Integration.Core
             {
                 transaction.Start();
 
-                Element storageElement = FindStorage(document, schema) as Element;
+                Element storageElement = FindStorage(document, schema);
                 if (storageElement == null)
                 {
                     storageElement = DataStorage.Create(document);
@@ -283,7 +283,7 @@ namespace alleBex.BendId.Integration.Core
                 entity.Set(schema.GetField(EnableLengthCheckingField), settings.EnableLengthChecking);
                 double thFt = settings.LengthCheckThresholdFeet > 0 ? settings.LengthCheckThresholdFeet : 10.0;
                 entity.Set(schema.GetField(LengthCheckThresholdFeetField), thFt.ToString(CultureInfo.InvariantCulture));
-                double tolFt = settings.LengthCheckFullToleranceFeet >= 0 ? settings.LengthCheckFullToleranceFeet : (1.0 / 192.0);
+                double tolFt = settings.LengthCheckFullToleranceFeet >= 0 ? settings.LengthCheckFullToleranceFeet : BendIdSettings.DefaultLengthCheckFullToleranceFeet;
                 entity.Set(schema.GetField(LengthCheckFullToleranceFeetField), tolFt.ToString(CultureInfo.InvariantCulture));
                 entity.Set(schema.GetField(MergeStraightLengthCheckEnabledField), settings.MergeStraightLengthCheckEnabled);
                 entity.Set(schema.GetField(ColorByLengthCheckStraightsEnabledField), settings.ColorByLengthCheckStraightsEnabled);
@@ -316,7 +316,7 @@ namespace alleBex.BendId.Integration.Core
                 SetDoubleValue(entity, schema, ElongationSizeFactorField, settings.ElongationSizeFactor);
                 SetDoubleValue(entity, schema, ElongationMachineFactorField, settings.ElongationMachineFactor);
                 SetDoubleValue(entity, schema, ElongationRoundingIncrementInchesField,
-                    settings.ElongationRoundingIncrementInches > 0 ? settings.ElongationRoundingIncrementInches : (1.0 / 32.0));
+                    settings.ElongationRoundingIncrementInches > 0 ? settings.ElongationRoundingIncrementInches : BendIdSettings.DefaultElongationRoundingIncrementInches);
 
                 storageElement.SetEntity(entity);
                 transaction.Commit();

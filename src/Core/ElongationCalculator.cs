@@ -56,24 +56,24 @@ namespace alleBex.BendId.Integration.Core
 
             var normalizedAngle = Math.Max(0.0, angleDegrees) / MaximumAngleDegrees;
 
-            var baseBandwidth =
+            var baseElongationInches =
                 (settings.ElongationA0 + (settings.ElongationA1 * nominalSizeInches)) * normalizedAngle
                 + (settings.ElongationB0 + (settings.ElongationB1 * nominalSizeInches))
                   * normalizedAngle * normalizedAngle;
 
-            var adjustedBandwidth = baseBandwidth
+            var adjustedElongationInches = baseElongationInches
                 * settings.ElongationFactorEmt
                 * settings.ElongationSizeFactor
                 * settings.ElongationMachineFactor;
 
-            var bandwidthInches = Math.Max(0.0, adjustedBandwidth);
+            var elongationInches = Math.Max(0.0, adjustedElongationInches);
 
             var roundingIncrement = settings.ElongationRoundingIncrementInches > 0.0
                 ? settings.ElongationRoundingIncrementInches
-                : (1.0 / 32.0);
+                : BendIdSettings.DefaultElongationRoundingIncrementInches;
 
             var roundedInches = Math.Round(
-                bandwidthInches / roundingIncrement,
+                elongationInches / roundingIncrement,
                 MidpointRounding.AwayFromZero) * roundingIncrement;
 
             return new ElongationResult

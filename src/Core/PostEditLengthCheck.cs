@@ -91,9 +91,9 @@ internal static class PostEditLengthCheck
         bool mergeColoring = settings.MergeStraightLengthCheckEnabled;
         bool elongationEnabled = ElongationService.IsEnabled(settings);
         double maxLengthFeet = settings.EffectiveMaxLengthFeet;
-        double tolerance = System.Math.Max(0, settings.LengthCheckFullToleranceFeet);
-        double overLimit = System.Math.Round(maxLengthFeet, 3, System.MidpointRounding.AwayFromZero);
-        double fullOrWithin = System.Math.Round(maxLengthFeet - tolerance, 3, System.MidpointRounding.AwayFromZero);
+        double tolerance = Math.Max(0, settings.LengthCheckFullToleranceFeet);
+        double overLimit = Math.Round(maxLengthFeet, 3, MidpointRounding.AwayFromZero);
+        double fullOrWithin = Math.Round(maxLengthFeet - tolerance, 3, MidpointRounding.AwayFromZero);
 
         BendLengthService calculator = new();
         HashSet<ElementId> belowIds = new();
@@ -112,7 +112,7 @@ internal static class PostEditLengthCheck
             groupLengths.Add((group, stock));
             groupElongations.Add((group, elongation));
 
-            double rounded = System.Math.Round(stock, 3, System.MidpointRounding.AwayFromZero);
+            double rounded = Math.Round(stock, 3, MidpointRounding.AwayFromZero);
             HashSet<ElementId> target = rounded > overLimit ? exceedingIds :
                 rounded >= fullOrWithin ? fullIds : belowIds;
             foreach (ElementId id in group)
@@ -233,17 +233,15 @@ internal static class PostEditLengthCheck
             yield break;
         }
 
-        foreach (object connectorObject in connectors)
+        foreach (Connector connector in connectors)
         {
-            var connector = (Connector)connectorObject;
             if (!connector.IsConnected)
             {
                 continue;
             }
 
-            foreach (object refObject in connector.AllRefs)
+            foreach (Connector other in connector.AllRefs)
             {
-                var other = (Connector)refObject;
                 Element owner = other.Owner;
                 if (owner == null || owner.Id == element.Id || !IsSupportedElement(owner))
                 {
@@ -257,7 +255,7 @@ internal static class PostEditLengthCheck
 
     private static bool IsSupportedElement(Element element)
     {
-        return (long?)element?.Category?.Id.Value is -2008132
-            || (long?)element?.Category?.Id.Value is -2008128;
+        return element?.Category?.Id.Value == (long)BuiltInCategory.OST_Conduit
+            || element?.Category?.Id.Value == (long)BuiltInCategory.OST_ConduitFitting;
     }
 }
