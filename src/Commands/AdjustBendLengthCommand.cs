@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -115,7 +116,7 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
         using AdjustBendLengthOptionsForm form = new(
             [
                 $"Bend Id: {bendIdValue}",
-                $"Current calculated length: {currentLengthFeet.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'",
+                $"Current calculated length: {currentLengthFeet.ToString("0.###", CultureInfo.InvariantCulture)}'",
             ],
             "Adjust length equally - Move both ends of the bend equally to reach the target.",
             "Adjust end - Select a stationary end; the opposite end moves to reach the target.");
@@ -164,7 +165,7 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
 
         double finalLengthFeet = ElongationService.CalculateAuditLengthFeet(document, selectedGroup.ElementIds, settings, lengthService);
         string resultMessage =
-            $"Adjustment complete.\n\nOriginal length: {currentLengthFeet.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'\nFinal length: {finalLengthFeet.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'\nTarget length: {targetLengthFeet.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'";
+            $"Adjustment complete.\n\nOriginal length: {currentLengthFeet.ToString("0.###", CultureInfo.InvariantCulture)}'\nFinal length: {finalLengthFeet.ToString("0.###", CultureInfo.InvariantCulture)}'\nTarget length: {targetLengthFeet.ToString("0.###", CultureInfo.InvariantCulture)}'";
         if (limited)
         {
             resultMessage +=
@@ -194,7 +195,7 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
         using AdjustBendLengthOptionsForm form = new(
             [
                 $"Bends selected: {selectedGroups.Count}",
-                $"Current calculated lengths: {minLength.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}' - {maxLength.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'",
+                $"Current calculated lengths: {minLength.ToString("0.###", CultureInfo.InvariantCulture)}' - {maxLength.ToString("0.###", CultureInfo.InvariantCulture)}'",
             ],
             "Adjust length equally - Move both ends of each bend equally to reach the target.",
             "Adjust one end - Select the end to move on each bend; it is adjusted to reach the target.");
@@ -271,8 +272,8 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
         }
 
         string resultMessage = isRelative
-            ? $"Adjusted {adjustedCount} of {selectedGroups.Count} bend(s) by {targetValue.ToString("+0.###;-0.###", System.Globalization.CultureInfo.InvariantCulture)}'."
-            : $"Adjusted {adjustedCount} of {selectedGroups.Count} bend(s) to {targetValue.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'.";
+            ? $"Adjusted {adjustedCount} of {selectedGroups.Count} bend(s) by {targetValue.ToString("+0.###;-0.###", CultureInfo.InvariantCulture)}'."
+            : $"Adjusted {adjustedCount} of {selectedGroups.Count} bend(s) to {targetValue.ToString("0.###", CultureInfo.InvariantCulture)}'.";
         if (limitedMessages.Count > 0)
         {
             resultMessage += $"\n\n{string.Join("\n", limitedMessages)}";
@@ -301,7 +302,7 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
         using AdjustBendLengthOptionsForm form = new(
             [
                 "Straight selected.",
-                $"Current calculated length: {currentLengthFeet.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'",
+                $"Current calculated length: {currentLengthFeet.ToString("0.###", CultureInfo.InvariantCulture)}'",
             ],
             "Adjust length equally - Move both ends of the straight equally to reach the target.",
             "Adjust end - Select a stationary end; the opposite end moves to reach the target.");
@@ -350,7 +351,7 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
 
         double finalLengthFeet = ElongationService.CalculateAuditLengthFeet(document, selectedGroup.ElementIds, settings, lengthService);
         string resultMessage =
-            $"Adjustment complete.\n\nOriginal length: {currentLengthFeet.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'\nFinal length: {finalLengthFeet.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'\nTarget length: {targetLengthFeet.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'";
+            $"Adjustment complete.\n\nOriginal length: {currentLengthFeet.ToString("0.###", CultureInfo.InvariantCulture)}'\nFinal length: {finalLengthFeet.ToString("0.###", CultureInfo.InvariantCulture)}'\nTarget length: {targetLengthFeet.ToString("0.###", CultureInfo.InvariantCulture)}'";
         if (limited)
         {
             resultMessage +=
@@ -380,7 +381,7 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
         using AdjustBendLengthOptionsForm form = new(
             [
                 $"Straights selected: {selectedGroups.Count}",
-                $"Current calculated lengths: {minLength.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}' - {maxLength.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'",
+                $"Current calculated lengths: {minLength.ToString("0.###", CultureInfo.InvariantCulture)}' - {maxLength.ToString("0.###", CultureInfo.InvariantCulture)}'",
             ],
             "Adjust length equally - Move both ends of each straight equally to reach the target.",
             "Adjust one end - Click the end to move on each straight; it is adjusted to reach the target.");
@@ -459,8 +460,8 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
         }
 
         string resultMessage = isRelative
-            ? $"Adjusted {adjustedCount} of {selectedGroups.Count} straight(s) by {targetValue.ToString("+0.###;-0.###", System.Globalization.CultureInfo.InvariantCulture)}'."
-            : $"Adjusted {adjustedCount} of {selectedGroups.Count} straight(s) to {targetValue.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'.";
+            ? $"Adjusted {adjustedCount} of {selectedGroups.Count} straight(s) by {targetValue.ToString("+0.###;-0.###", CultureInfo.InvariantCulture)}'."
+            : $"Adjusted {adjustedCount} of {selectedGroups.Count} straight(s) to {targetValue.ToString("0.###", CultureInfo.InvariantCulture)}'.";
         if (limitedMessages.Count > 0)
         {
             resultMessage += $"\n\n{string.Join("\n", limitedMessages)}";
@@ -606,8 +607,8 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
         }
 
         string resultMessage = isRelative
-            ? $"Adjusted {adjusted} of {selectedGroups.Count} straight(s) by {valueFeet.ToString("+0.###;-0.###", System.Globalization.CultureInfo.InvariantCulture)}'."
-            : $"Adjusted {adjusted} of {selectedGroups.Count} straight(s) to {valueFeet.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'.";
+            ? $"Adjusted {adjusted} of {selectedGroups.Count} straight(s) by {valueFeet.ToString("+0.###;-0.###", CultureInfo.InvariantCulture)}'."
+            : $"Adjusted {adjusted} of {selectedGroups.Count} straight(s) to {valueFeet.ToString("0.###", CultureInfo.InvariantCulture)}'.";
         if (partiallyAdjusted > 0)
         {
             resultMessage += $"\nPartially adjusted (the selected end stopped at the 1/4\" minimum): {partiallyAdjusted}";
@@ -961,8 +962,8 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
         }
 
         string resultMessage = isRelative
-            ? $"Adjusted {adjusted} of {selectedGroups.Count} bend(s) by {valueFeet.ToString("+0.###;-0.###", System.Globalization.CultureInfo.InvariantCulture)}'."
-            : $"Adjusted {adjusted} of {selectedGroups.Count} bend(s) to {valueFeet.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}'.";
+            ? $"Adjusted {adjusted} of {selectedGroups.Count} bend(s) by {valueFeet.ToString("+0.###;-0.###", CultureInfo.InvariantCulture)}'."
+            : $"Adjusted {adjusted} of {selectedGroups.Count} bend(s) to {valueFeet.ToString("0.###", CultureInfo.InvariantCulture)}'.";
         if (partiallyAdjusted > 0)
         {
             resultMessage += $"\nPartially adjusted (the selected end stopped at the 1/4\" minimum): {partiallyAdjusted}";
@@ -1015,7 +1016,7 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
             {
                 foreach (Connector other in connector.AllRefs)
                 {
-                    if (other.ConnectorType != Autodesk.Revit.DB.ConnectorType.End)
+                    if (other.ConnectorType != ConnectorType.End)
                     {
                         continue;
                     }
@@ -1066,7 +1067,7 @@ internal sealed class AdjustBendLengthCommand : IExternalCommand
 
         foreach (ElementId id in groupElementIds)
         {
-            Autodesk.Revit.DB.Parameter parameter = document.GetElement(id)?.LookupParameter(parameterName);
+            Parameter parameter = document.GetElement(id)?.LookupParameter(parameterName);
             if (parameter is { StorageType: StorageType.String })
             {
                 string value = parameter.AsString();

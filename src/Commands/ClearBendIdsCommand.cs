@@ -109,7 +109,7 @@ internal sealed class ClearBendIdsCommand : IExternalCommand
                     continue;
                 }
 
-                Autodesk.Revit.DB.Parameter? parameter = element.LookupParameter(parameterName);
+                Parameter? parameter = element.LookupParameter(parameterName);
                 if (parameter == null)
                 {
                     missingParameter++;

@@ -370,7 +370,7 @@ internal sealed partial class CreateBendCommand : IExternalCommand
                         if (exceedingIds.Count > 0)
                         {
                             var exceedingColor = BendIdSettings.ParseStoredColor(settings.ExceedingMaxColor, System.Drawing.Color.FromArgb(255, 0, 0));
-                            coloringService.ApplyColorToView(document.ActiveView, exceedingIds, new Autodesk.Revit.DB.Color(exceedingColor.R, exceedingColor.G, exceedingColor.B));
+                            coloringService.ApplyColorToView(document.ActiveView, exceedingIds, new Color(exceedingColor.R, exceedingColor.G, exceedingColor.B));
                         }
                         coloring.Commit();
                         coloredBends = colorAssignments.Count + (exceedingIds.Count > 0 ? createdBends.Count(bend => bend.IsForcedOverMax) : 0);

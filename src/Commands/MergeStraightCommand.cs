@@ -11,8 +11,8 @@ using alleBex.BendId.Integration.Core;
 
 namespace alleBex.BendId.Integration.Commands;
 
-[TransactionAttribute(TransactionMode.Manual)]
-[RegenerationAttribute(RegenerationOption.Manual)]
+[Transaction(TransactionMode.Manual)]
+[Regeneration(RegenerationOption.Manual)]
 internal sealed class MergeStraightCommand : IExternalCommand
 {
     private const double MinimumConduitLengthFeet = 0.1;
@@ -68,7 +68,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
 
         AssignTargetPoints(plans.Where(plan => !plan.IsOneSided && !plan.IsDirected).ToList());
 
-        using var group = new Autodesk.Revit.DB.TransactionGroup(document, "Merge Straight");
+        using var group = new TransactionGroup(document, "Merge Straight");
         group.Start();
         var mergedCount = 0;
         var failed = new List<(ElementId ElementId, string Reason)>();
@@ -173,9 +173,9 @@ internal sealed class MergeStraightCommand : IExternalCommand
     private sealed class ConduitOnlySelectionFilter : ISelectionFilter
     {
         public bool AllowElement(Element element) =>
-            element?.Category?.Id.Value == (long)Autodesk.Revit.DB.BuiltInCategory.OST_Conduit;
+            element?.Category?.Id.Value == (long)BuiltInCategory.OST_Conduit;
 
-        public bool AllowReference(Reference reference, Autodesk.Revit.DB.XYZ position) => false;
+        public bool AllowReference(Reference reference, XYZ position) => false;
     }
 
     private static IReadOnlyList<ElementId> PickStraights(UIDocument uiDocument)
@@ -198,7 +198,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
     {
         public ElementId ElementId { get; set; } = ElementId.InvalidElementId;
 
-        public Autodesk.Revit.DB.XYZ OuterConnectorOrigin { get; set; } = Autodesk.Revit.DB.XYZ.Zero;
+        public XYZ OuterConnectorOrigin { get; set; } = XYZ.Zero;
     }
 
     private sealed class MergePlan
@@ -217,11 +217,11 @@ internal sealed class MergeStraightCommand : IExternalCommand
 
         public IReadOnlyCollection<ElementId> GroupBIds { get; set; } = Array.Empty<ElementId>();
 
-        public Autodesk.Revit.DB.XYZ Direction { get; set; } = Autodesk.Revit.DB.XYZ.BasisX;
+        public XYZ Direction { get; set; } = XYZ.BasisX;
 
-        public Autodesk.Revit.DB.XYZ Midpoint { get; set; } = Autodesk.Revit.DB.XYZ.Zero;
+        public XYZ Midpoint { get; set; } = XYZ.Zero;
 
-        public Autodesk.Revit.DB.XYZ TargetPoint { get; set; } = Autodesk.Revit.DB.XYZ.Zero;
+        public XYZ TargetPoint { get; set; } = XYZ.Zero;
 
         public bool IsOneSided { get; set; }
 
@@ -254,7 +254,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
         // unrelated runs elsewhere in the model are left alone.
         var candidateStraightIds = result.StraightOnlyGroups
             .SelectMany(group => group.ElementIds)
-            .Where(id => document.GetElement(id) is Autodesk.Revit.DB.Electrical.Conduit)
+            .Where(id => document.GetElement(id) is Conduit)
             .ToList();
 
         var plans = new List<MergePlan>();
@@ -374,9 +374,9 @@ internal sealed class MergeStraightCommand : IExternalCommand
         out string reason,
         IReadOnlyList<BendGroup>? precomputedGroups = null)
     {
-        if (document.GetElement(straightId) is not Autodesk.Revit.DB.Electrical.Conduit conduit ||
-            conduit.Location is not Autodesk.Revit.DB.LocationCurve ||
-            ((Autodesk.Revit.DB.LocationCurve)conduit.Location).Curve is not Autodesk.Revit.DB.Line)
+        if (document.GetElement(straightId) is not Conduit conduit ||
+            conduit.Location is not LocationCurve ||
+            ((LocationCurve)conduit.Location).Curve is not Line)
         {
             reason = "the selected element is not a straight conduit.";
             return null;
@@ -509,7 +509,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
     private static MergePlan? TryPlanOneSidedMerge(
         Document document,
         ElementId straightId,
-        Autodesk.Revit.DB.Connector connectedConnector,
+        Connector connectedConnector,
         out string reason,
         IReadOnlyList<BendGroup>? precomputedGroups = null)
     {
@@ -542,9 +542,9 @@ internal sealed class MergeStraightCommand : IExternalCommand
             return null;
         }
 
-        if (document.GetElement(straightId) is not Autodesk.Revit.DB.Electrical.Conduit straight ||
-            straight.Location is not Autodesk.Revit.DB.LocationCurve straightLocation ||
-            straightLocation.Curve is not Autodesk.Revit.DB.Line straightLine ||
+        if (document.GetElement(straightId) is not Conduit straight ||
+            straight.Location is not LocationCurve straightLocation ||
+            straightLocation.Curve is not Line straightLine ||
             !IsConduitParallelTo(bendConduit, straightLine.Direction.Normalize()))
         {
             reason = "the bend end conduit is not collinear with the straight.";
@@ -584,7 +584,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
 
         foreach (var cluster in clusters.Where(cluster => cluster.Count > 1))
         {
-            var clusterMidpoint = new Autodesk.Revit.DB.XYZ(0, 0, 0);
+            var clusterMidpoint = new XYZ(0, 0, 0);
             foreach (var plan in cluster)
             {
                 clusterMidpoint += plan.Midpoint;
@@ -612,14 +612,14 @@ internal sealed class MergeStraightCommand : IExternalCommand
         bool dryRun = false)
     {
         reason = string.Empty;
-        if (document.GetElement(plan.KeepCouplingId) is not Autodesk.Revit.DB.FamilyInstance keepCoupling ||
-            document.GetElement(plan.RemoveCouplingId) is not Autodesk.Revit.DB.FamilyInstance removeCoupling ||
-            document.GetElement(plan.SideAConduitId) is not Autodesk.Revit.DB.Electrical.Conduit sideAConduit ||
-            document.GetElement(plan.SideBConduitId) is not Autodesk.Revit.DB.Electrical.Conduit sideBConduit ||
-            sideAConduit.Location is not Autodesk.Revit.DB.LocationCurve ||
-            sideBConduit.Location is not Autodesk.Revit.DB.LocationCurve ||
-            ((Autodesk.Revit.DB.LocationCurve)sideAConduit.Location).Curve is not Autodesk.Revit.DB.Line sideALineOld ||
-            ((Autodesk.Revit.DB.LocationCurve)sideBConduit.Location).Curve is not Autodesk.Revit.DB.Line sideBLineOld)
+        if (document.GetElement(plan.KeepCouplingId) is not FamilyInstance keepCoupling ||
+            document.GetElement(plan.RemoveCouplingId) is not FamilyInstance removeCoupling ||
+            document.GetElement(plan.SideAConduitId) is not Conduit sideAConduit ||
+            document.GetElement(plan.SideBConduitId) is not Conduit sideBConduit ||
+            sideAConduit.Location is not LocationCurve ||
+            sideBConduit.Location is not LocationCurve ||
+            ((LocationCurve)sideAConduit.Location).Curve is not Line sideALineOld ||
+            ((LocationCurve)sideBConduit.Location).Curve is not Line sideBLineOld)
         {
             reason = "an element required for the merge could not be resolved.";
             return false;
@@ -734,7 +734,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
         var sideAFarNeighborIds = GetEndNeighborIds(sideAConduit, sideAFar);
         var sideBFarNeighborIds = GetEndNeighborIds(sideBConduit, sideBFar);
 
-        using var transaction = new Autodesk.Revit.DB.Transaction(document, "Merge Straight");
+        using var transaction = new Transaction(document, "Merge Straight");
         transaction.Start();
         try
         {
@@ -755,7 +755,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
 
             document.Delete(new List<ElementId> { plan.StraightId, plan.RemoveCouplingId });
             ConnectorUtility.DisconnectAllConnections(keepCoupling);
-            Autodesk.Revit.DB.ElementTransformUtils.MoveElement(document, plan.KeepCouplingId, moveVector);
+            ElementTransformUtils.MoveElement(document, plan.KeepCouplingId, moveVector);
             document.Regenerate();
 
             var mergedCoupling = document.GetElement(plan.KeepCouplingId);
@@ -775,12 +775,12 @@ internal sealed class MergeStraightCommand : IExternalCommand
                 return false;
             }
 
-            ((Autodesk.Revit.DB.LocationCurve)sideAConduit.Location).Curve = moveSideAEnd
-                ? Autodesk.Revit.DB.Line.CreateBound(sideAMovedAttachment.Origin, sideAFar)
-                : Autodesk.Revit.DB.Line.CreateBound(sideAFar, sideAMovedAttachment.Origin);
-            ((Autodesk.Revit.DB.LocationCurve)sideBConduit.Location).Curve = moveSideBEnd
-                ? Autodesk.Revit.DB.Line.CreateBound(sideBMovedAttachment.Origin, sideBFar)
-                : Autodesk.Revit.DB.Line.CreateBound(sideBFar, sideBMovedAttachment.Origin);
+            ((LocationCurve)sideAConduit.Location).Curve = moveSideAEnd
+                ? Line.CreateBound(sideAMovedAttachment.Origin, sideAFar)
+                : Line.CreateBound(sideAFar, sideAMovedAttachment.Origin);
+            ((LocationCurve)sideBConduit.Location).Curve = moveSideBEnd
+                ? Line.CreateBound(sideBMovedAttachment.Origin, sideBFar)
+                : Line.CreateBound(sideBFar, sideBMovedAttachment.Origin);
             document.Regenerate();
 
             mergedCoupling = document.GetElement(plan.KeepCouplingId);
@@ -815,11 +815,11 @@ internal sealed class MergeStraightCommand : IExternalCommand
         out string reason)
     {
         reason = string.Empty;
-        if (document.GetElement(plan.StraightId) is not Autodesk.Revit.DB.Electrical.Conduit straight ||
-            document.GetElement(plan.RemoveCouplingId) is not Autodesk.Revit.DB.FamilyInstance ||
-            document.GetElement(plan.SideAConduitId) is not Autodesk.Revit.DB.Electrical.Conduit keepConduit ||
-            keepConduit.Location is not Autodesk.Revit.DB.LocationCurve ||
-            ((Autodesk.Revit.DB.LocationCurve)keepConduit.Location).Curve is not Autodesk.Revit.DB.Line keepLineOld)
+        if (document.GetElement(plan.StraightId) is not Conduit straight ||
+            document.GetElement(plan.RemoveCouplingId) is not FamilyInstance ||
+            document.GetElement(plan.SideAConduitId) is not Conduit keepConduit ||
+            keepConduit.Location is not LocationCurve ||
+            ((LocationCurve)keepConduit.Location).Curve is not Line keepLineOld)
         {
             reason = "an element required for the merge could not be resolved.";
             return false;
@@ -870,7 +870,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
         var movedFirst = keepLineOld.GetEndPoint(0).DistanceTo(attachment) <=
                           keepLineOld.GetEndPoint(1).DistanceTo(attachment);
 
-        using var transaction = new Autodesk.Revit.DB.Transaction(document, "Merge Straight");
+        using var transaction = new Transaction(document, "Merge Straight");
         transaction.Start();
         try
         {
@@ -883,9 +883,9 @@ internal sealed class MergeStraightCommand : IExternalCommand
             }
 
             document.Delete(new List<ElementId> { plan.StraightId, plan.RemoveCouplingId });
-            ((Autodesk.Revit.DB.LocationCurve)keepConduit.Location).Curve = movedFirst
-                ? Autodesk.Revit.DB.Line.CreateBound(startPoint, bendFar)
-                : Autodesk.Revit.DB.Line.CreateBound(bendFar, startPoint);
+            ((LocationCurve)keepConduit.Location).Curve = movedFirst
+                ? Line.CreateBound(startPoint, bendFar)
+                : Line.CreateBound(bendFar, startPoint);
             transaction.Commit();
 
             DiagnosticsLogger.Log(
@@ -906,9 +906,9 @@ internal sealed class MergeStraightCommand : IExternalCommand
     // unless the two are already connected.
     private static void ConnectAt(
         Document document,
-        Autodesk.Revit.DB.Element? coupling,
+        Element? coupling,
         ElementId conduitId,
-        Autodesk.Revit.DB.XYZ point)
+        XYZ point)
     {
         var conduit = document.GetElement(conduitId);
         var couplingConnector = coupling is null ? null : GetNearestConnector(coupling, point);
@@ -924,7 +924,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
     private static void ReconnectFarEnd(
         Document document,
         ElementId conduitId,
-        Autodesk.Revit.DB.XYZ farPoint,
+        XYZ farPoint,
         IReadOnlyList<ElementId> farNeighborIds)
     {
         var conduit = document.GetElement(conduitId);
@@ -959,7 +959,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
             return true;
         }
 
-        if (document.GetElement(terminal.ElementId) is not Autodesk.Revit.DB.Electrical.Conduit terminalConduit)
+        if (document.GetElement(terminal.ElementId) is not Conduit terminalConduit)
         {
             return false;
         }
@@ -971,15 +971,15 @@ internal sealed class MergeStraightCommand : IExternalCommand
         }
 
         if (attached.Count > 1 ||
-            document.GetElement(attached[0]) is not Autodesk.Revit.DB.FamilyInstance coupling ||
+            document.GetElement(attached[0]) is not FamilyInstance coupling ||
             !IsInlineCoupling(coupling))
         {
             return false;
         }
 
         var sinkConduit = GetFarSideConduit(coupling, terminalConduit.Id);
-        if (sinkConduit?.Location is not Autodesk.Revit.DB.LocationCurve sinkLocation ||
-            sinkLocation.Curve is not Autodesk.Revit.DB.Line sinkLine)
+        if (sinkConduit?.Location is not LocationCurve sinkLocation ||
+            sinkLocation.Curve is not Line sinkLine)
         {
             return false;
         }
@@ -995,10 +995,10 @@ internal sealed class MergeStraightCommand : IExternalCommand
 
     // True when the conduit's far end connects to a conduit fitting that is not a connector
     // or coupling.
-    private static bool FarEndLeadsIntoBend(Autodesk.Revit.DB.Electrical.Conduit conduit, Autodesk.Revit.DB.XYZ farPoint)
+    private static bool FarEndLeadsIntoBend(Conduit conduit, XYZ farPoint)
     {
-        var connectors = conduit.ConnectorManager?.Connectors?.Cast<Autodesk.Revit.DB.Connector>().ToList()
-                         ?? new List<Autodesk.Revit.DB.Connector>();
+        var connectors = conduit.ConnectorManager?.Connectors?.Cast<Connector>().ToList()
+                         ?? new List<Connector>();
         var connector = connectors
             .OrderBy(c => c.Origin.DistanceTo(farPoint))
             .FirstOrDefault();
@@ -1007,9 +1007,9 @@ internal sealed class MergeStraightCommand : IExternalCommand
             return false;
         }
 
-        foreach (Autodesk.Revit.DB.Connector neighbor in connector.AllRefs)
+        foreach (Connector neighbor in connector.AllRefs)
         {
-            if (neighbor.ConnectorType is not Autodesk.Revit.DB.ConnectorType.End)
+            if (neighbor.ConnectorType is not ConnectorType.End)
             {
                 continue;
             }
@@ -1017,12 +1017,12 @@ internal sealed class MergeStraightCommand : IExternalCommand
             var neighborOwner = neighbor.Owner;
             if (neighborOwner is null ||
                 neighborOwner.Id == conduit.Id ||
-                neighborOwner is Autodesk.Revit.DB.MEPSystem)
+                neighborOwner is MEPSystem)
             {
                 continue;
             }
 
-            if (neighborOwner.Category?.Id.Value == (long)Autodesk.Revit.DB.BuiltInCategory.OST_ConduitFitting &&
+            if (neighborOwner.Category?.Id.Value == (long)BuiltInCategory.OST_ConduitFitting &&
                 !IsConnectorOrCouplingElement(neighborOwner))
             {
                 return true;
@@ -1056,45 +1056,45 @@ internal sealed class MergeStraightCommand : IExternalCommand
         return opposite;
     }
 
-    private static Autodesk.Revit.DB.XYZ FarEndPoint(Autodesk.Revit.DB.Line line, Autodesk.Revit.DB.XYZ nearPoint)
+    private static XYZ FarEndPoint(Line line, XYZ nearPoint)
     {
         var start = line.GetEndPoint(0);
         var end = line.GetEndPoint(1);
         return start.DistanceTo(nearPoint) <= end.DistanceTo(nearPoint) ? end : start;
     }
 
-    private static bool IsConduitParallelTo(Autodesk.Revit.DB.Electrical.Conduit conduit, Autodesk.Revit.DB.XYZ direction)
+    private static bool IsConduitParallelTo(Conduit conduit, XYZ direction)
     {
-        return conduit.Location is Autodesk.Revit.DB.LocationCurve locationCurve &&
-               locationCurve.Curve is Autodesk.Revit.DB.Line line &&
+        return conduit.Location is LocationCurve locationCurve &&
+               locationCurve.Curve is Line line &&
                Math.Abs(line.Direction.Normalize().DotProduct(direction)) >= ParallelTolerance;
     }
 
-    private static List<Autodesk.Revit.DB.Connector>? GetConnectorPair(Autodesk.Revit.DB.Element element)
+    private static List<Connector>? GetConnectorPair(Element element)
     {
-        var connectors = ConnectorUtility.GetConnectors(element)?.Cast<Autodesk.Revit.DB.Connector>().ToList();
+        var connectors = ConnectorUtility.GetConnectors(element)?.Cast<Connector>().ToList();
         return connectors?.Count == 2 ? connectors : null;
     }
 
-    private static Autodesk.Revit.DB.FamilyInstance? GetAttachedInlineCoupling(
-        Autodesk.Revit.DB.Connector connector,
+    private static FamilyInstance? GetAttachedInlineCoupling(
+        Connector connector,
         ElementId selfId)
     {
-        foreach (Autodesk.Revit.DB.Connector reference in connector.AllRefs)
+        foreach (Connector reference in connector.AllRefs)
         {
-            if (reference.ConnectorType is not Autodesk.Revit.DB.ConnectorType.End)
+            if (reference.ConnectorType is not ConnectorType.End)
             {
                 continue;
             }
 
             var owner = reference.Owner;
-            if (owner is null || owner.Id == selfId || owner is Autodesk.Revit.DB.MEPSystem)
+            if (owner is null || owner.Id == selfId || owner is MEPSystem)
             {
                 continue;
             }
 
-            return owner is Autodesk.Revit.DB.FamilyInstance familyInstance &&
-                   familyInstance.Category?.Id.Value == (long)Autodesk.Revit.DB.BuiltInCategory.OST_ConduitFitting &&
+            return owner is FamilyInstance familyInstance &&
+                   familyInstance.Category?.Id.Value == (long)BuiltInCategory.OST_ConduitFitting &&
                    IsInlineCoupling(familyInstance)
                 ? familyInstance
                 : null;
@@ -1103,7 +1103,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
         return null;
     }
 
-    private static bool IsInlineCoupling(Autodesk.Revit.DB.FamilyInstance fitting)
+    private static bool IsInlineCoupling(FamilyInstance fitting)
     {
         var connectors = GetConnectorPair(fitting);
         if (connectors is null)
@@ -1116,8 +1116,8 @@ internal sealed class MergeStraightCommand : IExternalCommand
         return baseA is not null && baseB is not null && baseA.DotProduct(baseB) < -ParallelTolerance;
     }
 
-    private static Autodesk.Revit.DB.Electrical.Conduit? GetFarSideConduit(
-        Autodesk.Revit.DB.FamilyInstance coupling,
+    private static Conduit? GetFarSideConduit(
+        FamilyInstance coupling,
         ElementId straightId)
     {
         var connectors = GetConnectorPair(coupling);
@@ -1128,40 +1128,40 @@ internal sealed class MergeStraightCommand : IExternalCommand
 
         foreach (var connector in connectors)
         {
-            foreach (Autodesk.Revit.DB.Connector reference in connector.AllRefs)
+            foreach (Connector reference in connector.AllRefs)
             {
-                if (reference.ConnectorType is not Autodesk.Revit.DB.ConnectorType.End)
+                if (reference.ConnectorType is not ConnectorType.End)
                 {
                     continue;
                 }
 
                 var owner = reference.Owner;
-                if (owner is null || owner.Id == coupling.Id || owner.Id == straightId || owner is Autodesk.Revit.DB.MEPSystem)
+                if (owner is null || owner.Id == coupling.Id || owner.Id == straightId || owner is MEPSystem)
                 {
                     continue;
                 }
 
-                return owner as Autodesk.Revit.DB.Electrical.Conduit;
+                return owner as Conduit;
             }
         }
 
         return null;
     }
 
-    private static Autodesk.Revit.DB.XYZ? GetCouplingCenter(Autodesk.Revit.DB.FamilyInstance coupling)
+    private static XYZ? GetCouplingCenter(FamilyInstance coupling)
     {
         var connectors = GetConnectorPair(coupling);
         return connectors is null ? null : (connectors[0].Origin + connectors[1].Origin) / 2.0;
     }
 
     // Origin of the element's connector that is joined to the given neighboring element.
-    private static Autodesk.Revit.DB.XYZ? GetConnectorOriginFacing(Autodesk.Revit.DB.Element element, ElementId neighborId)
+    private static XYZ? GetConnectorOriginFacing(Element element, ElementId neighborId)
     {
-        foreach (var connector in ConnectorUtility.GetConnectors(element)?.Cast<Autodesk.Revit.DB.Connector>() ?? Enumerable.Empty<Autodesk.Revit.DB.Connector>())
+        foreach (var connector in ConnectorUtility.GetConnectors(element)?.Cast<Connector>() ?? Enumerable.Empty<Connector>())
         {
-            foreach (Autodesk.Revit.DB.Connector reference in connector.AllRefs)
+            foreach (Connector reference in connector.AllRefs)
             {
-                if (reference.ConnectorType is not Autodesk.Revit.DB.ConnectorType.End)
+                if (reference.ConnectorType is not ConnectorType.End)
                 {
                     continue;
                 }
@@ -1179,7 +1179,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
 
     // Ids of the elements connected at the given end point of an element, excluding the
     // element itself.
-    private static List<ElementId> GetEndNeighborIds(Autodesk.Revit.DB.Element element, Autodesk.Revit.DB.XYZ endPoint)
+    private static List<ElementId> GetEndNeighborIds(Element element, XYZ endPoint)
     {
         var neighborIds = new List<ElementId>();
         var connector = GetNearestConnector(element, endPoint);
@@ -1188,15 +1188,15 @@ internal sealed class MergeStraightCommand : IExternalCommand
             return neighborIds;
         }
 
-        foreach (Autodesk.Revit.DB.Connector reference in connector.AllRefs)
+        foreach (Connector reference in connector.AllRefs)
         {
-            if (reference.ConnectorType is not Autodesk.Revit.DB.ConnectorType.End)
+            if (reference.ConnectorType is not ConnectorType.End)
             {
                 continue;
             }
 
             var owner = reference.Owner;
-            if (owner is not null && owner.Id != element.Id && owner is not Autodesk.Revit.DB.MEPSystem)
+            if (owner is not null && owner.Id != element.Id && owner is not MEPSystem)
             {
                 neighborIds.Add(owner.Id);
             }
@@ -1207,9 +1207,9 @@ internal sealed class MergeStraightCommand : IExternalCommand
 
     private static bool CanTrim(Document document, TerminalConduitInfo conduitInfo, double trimFeet)
     {
-        if (document.GetElement(conduitInfo.ElementId) is not Autodesk.Revit.DB.Electrical.Conduit conduit ||
-            conduit.Location is not Autodesk.Revit.DB.LocationCurve locationCurve ||
-            locationCurve.Curve is not Autodesk.Revit.DB.Line line)
+        if (document.GetElement(conduitInfo.ElementId) is not Conduit conduit ||
+            conduit.Location is not LocationCurve locationCurve ||
+            locationCurve.Curve is not Line line)
         {
             return false;
         }
@@ -1219,9 +1219,9 @@ internal sealed class MergeStraightCommand : IExternalCommand
 
     private static bool TrimOuterEnd(Document document, TerminalConduitInfo conduitInfo, double trimFeet)
     {
-        if (document.GetElement(conduitInfo.ElementId) is not Autodesk.Revit.DB.Electrical.Conduit conduit ||
-            conduit.Location is not Autodesk.Revit.DB.LocationCurve locationCurve ||
-            locationCurve.Curve is not Autodesk.Revit.DB.Line line)
+        if (document.GetElement(conduitInfo.ElementId) is not Conduit conduit ||
+            conduit.Location is not LocationCurve locationCurve ||
+            locationCurve.Curve is not Line line)
         {
             return false;
         }
@@ -1234,7 +1234,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
         var attachedIds = GetAttachedConnectorOrCouplingIds(conduit, conduitInfo.OuterConnectorOrigin);
         if (attachedIds.Count > 0)
         {
-            Autodesk.Revit.DB.ElementTransformUtils.MoveElements(document, attachedIds, moveVector);
+            ElementTransformUtils.MoveElements(document, attachedIds, moveVector);
         }
 
         var newStart = startIsOuter ? start + moveVector : start;
@@ -1244,17 +1244,17 @@ internal sealed class MergeStraightCommand : IExternalCommand
             return false;
         }
 
-        locationCurve.Curve = Autodesk.Revit.DB.Line.CreateBound(newStart, newEnd);
+        locationCurve.Curve = Line.CreateBound(newStart, newEnd);
         return true;
     }
 
     private static List<ElementId> GetAttachedConnectorOrCouplingIds(
-        Autodesk.Revit.DB.Electrical.Conduit conduit,
-        Autodesk.Revit.DB.XYZ outerConnectorOrigin)
+        Conduit conduit,
+        XYZ outerConnectorOrigin)
     {
         var ids = new List<ElementId>();
-        var connectors = conduit.ConnectorManager?.Connectors?.Cast<Autodesk.Revit.DB.Connector>().ToList()
-                         ?? new List<Autodesk.Revit.DB.Connector>();
+        var connectors = conduit.ConnectorManager?.Connectors?.Cast<Connector>().ToList()
+                         ?? new List<Connector>();
         if (connectors.Count == 0)
         {
             return ids;
@@ -1270,7 +1270,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
             return ids;
         }
 
-        foreach (Autodesk.Revit.DB.Connector reference in connector.AllRefs)
+        foreach (Connector reference in connector.AllRefs)
         {
             var owner = reference.Owner;
             if (owner is not null && owner.Id != conduit.Id && IsConnectorOrCouplingElement(owner))
@@ -1282,10 +1282,10 @@ internal sealed class MergeStraightCommand : IExternalCommand
         return ids.Distinct().ToList();
     }
 
-    private static bool IsConnectorOrCouplingElement(Autodesk.Revit.DB.Element? element)
+    private static bool IsConnectorOrCouplingElement(Element? element)
     {
         if (element is null ||
-            element.Category?.Id.Value != (long)Autodesk.Revit.DB.BuiltInCategory.OST_ConduitFitting)
+            element.Category?.Id.Value != (long)BuiltInCategory.OST_ConduitFitting)
         {
             return false;
         }
@@ -1309,15 +1309,15 @@ internal sealed class MergeStraightCommand : IExternalCommand
 
         foreach (var id in groupElementIds)
         {
-            if (document.GetElement(id) is not Autodesk.Revit.DB.Electrical.Conduit conduit ||
-                conduit.Location is not Autodesk.Revit.DB.LocationCurve ||
-                ((Autodesk.Revit.DB.LocationCurve)conduit.Location).Curve is not Autodesk.Revit.DB.Line)
+            if (document.GetElement(id) is not Conduit conduit ||
+                conduit.Location is not LocationCurve ||
+                ((LocationCurve)conduit.Location).Curve is not Line)
             {
                 continue;
             }
 
-            var connectors = conduit.ConnectorManager?.Connectors?.Cast<Autodesk.Revit.DB.Connector>().ToList()
-                             ?? new List<Autodesk.Revit.DB.Connector>();
+            var connectors = conduit.ConnectorManager?.Connectors?.Cast<Connector>().ToList()
+                             ?? new List<Connector>();
             if (connectors.Count != 2)
             {
                 continue;
@@ -1343,10 +1343,10 @@ internal sealed class MergeStraightCommand : IExternalCommand
 
     private static bool ConnectorHasGroupNeighbor(
         ElementId ownerId,
-        Autodesk.Revit.DB.Connector connector,
+        Connector connector,
         HashSet<ElementId> groupIdSet)
     {
-        foreach (Autodesk.Revit.DB.Connector reference in connector.AllRefs)
+        foreach (Connector reference in connector.AllRefs)
         {
             var owner = reference.Owner;
             if (owner is not null && owner.Id != ownerId && groupIdSet.Contains(owner.Id))
@@ -1389,7 +1389,7 @@ internal sealed class MergeStraightCommand : IExternalCommand
         return accepted;
     }
 
-    private static IEnumerable<ElementId> GetConnectedSupportedNeighborIds(Autodesk.Revit.DB.Element? element)
+    private static IEnumerable<ElementId> GetConnectedSupportedNeighborIds(Element? element)
     {
         var connectors = ConnectorUtility.GetConnectors(element);
         if (connectors is null)
@@ -1397,14 +1397,14 @@ internal sealed class MergeStraightCommand : IExternalCommand
             yield break;
         }
 
-        foreach (Autodesk.Revit.DB.Connector connector in connectors)
+        foreach (Connector connector in connectors)
         {
             if (!connector.IsConnected)
             {
                 continue;
             }
 
-            foreach (Autodesk.Revit.DB.Connector reference in connector.AllRefs)
+            foreach (Connector reference in connector.AllRefs)
             {
                 var owner = reference.Owner;
                 if (owner is not null && owner.Id != element.Id && IsSupportedElement(owner))
@@ -1415,15 +1415,15 @@ internal sealed class MergeStraightCommand : IExternalCommand
         }
     }
 
-    private static bool IsSupportedElement(Autodesk.Revit.DB.Element? element)
+    private static bool IsSupportedElement(Element? element)
     {
         var categoryId = element?.Category?.Id.Value;
         return categoryId.HasValue &&
-               (categoryId.Value == (long)Autodesk.Revit.DB.BuiltInCategory.OST_ConduitFitting ||
-                categoryId.Value == (long)Autodesk.Revit.DB.BuiltInCategory.OST_Conduit);
+               (categoryId.Value == (long)BuiltInCategory.OST_ConduitFitting ||
+                categoryId.Value == (long)BuiltInCategory.OST_Conduit);
     }
 
-    private static Autodesk.Revit.DB.Connector? GetNearestConnector(Autodesk.Revit.DB.Element element, Autodesk.Revit.DB.XYZ point)
+    private static Connector? GetNearestConnector(Element element, XYZ point)
     {
         return ConnectorUtility.GetNearestConnector(element, point);
     }

@@ -3,6 +3,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using alleBex.BendId.Integration.UI;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace alleBex.BendId.Integration.Commands
@@ -45,7 +46,7 @@ namespace alleBex.BendId.Integration.Commands
 
         private static Element ResolveElement(UIDocument uiDocument, Document document)
         {
-            System.Collections.Generic.List<ElementId> selectedIds = uiDocument.Selection
+            List<ElementId> selectedIds = uiDocument.Selection
                 .GetElementIds()
                 .Where(id => id != null && id != ElementId.InvalidElementId)
                 .ToList();

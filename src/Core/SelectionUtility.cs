@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
 namespace alleBex.BendId.Integration.Core;
@@ -17,6 +18,6 @@ internal static class SelectionUtility
             return;
         }
 
-        uiDocument.Selection.SetElementIds(new List<Autodesk.Revit.DB.ElementId>());
+        uiDocument.Selection.SetElementIds(new List<ElementId>());
     }
 }
