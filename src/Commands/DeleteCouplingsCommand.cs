@@ -45,8 +45,8 @@ internal sealed class DeleteCouplingsCommand : IExternalCommand
         if (elementIds.Count == 0)
             return Result.Cancelled;
 
-        var coupleIds = elementIds.Where(id => IsCoupling(document, id)).ToList();
-        if (coupleIds.Count == 0)
+        var couplingIds = elementIds.Where(id => IsCoupling(document, id)).ToList();
+        if (couplingIds.Count == 0)
         {
             TaskDialog.Show("Delete Couplings", "No couplings were found in the selection.");
             return Result.Cancelled;
@@ -60,7 +60,7 @@ internal sealed class DeleteCouplingsCommand : IExternalCommand
 
         try
         {
-            foreach (ElementId couplingId in coupleIds)
+            foreach (ElementId couplingId in couplingIds)
             {
                 if (TryDeleteCoupling(document, couplingId, out string reason))
                 {
@@ -168,7 +168,7 @@ internal sealed class DeleteCouplingsCommand : IExternalCommand
 
         // At most one side is connected: just delete the coupling and leave
         // the neighbour exactly where it was.
-        if (sides.Where(side => side.Neighbor is not null).ToList().Count <= 1)
+        if (sides.Count(side => side.Neighbor is not null) <= 1)
         {
             document.Delete(couplingId);
             return true;
