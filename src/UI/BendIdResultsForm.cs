@@ -53,7 +53,7 @@ namespace alleBex.BendId.Integration.UI
             string targetParameterName,
             double lengthThresholdFeet,
             UIDocument uiDocument,
-            double lengthToleranceFeet = 0.005208333333333333)
+            double lengthToleranceFeet = BendIdSettings.DefaultLengthCheckFullToleranceFeet)
         {
             // A null list becomes empty, so the count label shows 0 and the row loop adds nothing
             // instead of throwing.

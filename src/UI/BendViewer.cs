@@ -107,7 +107,7 @@ internal static class BendViewer
 
         bool elongationEnabled = settings is not null && ElongationService.IsEnabled(settings);
         // Used only when no settings are supplied.
-        double fullToleranceFeet = settings?.LengthCheckFullToleranceFeet ?? 0.005208333333333333;
+        double fullToleranceFeet = settings?.LengthCheckFullToleranceFeet ?? BendIdSettings.DefaultLengthCheckFullToleranceFeet;
         List<BendIdGeneratedRow> rows = bendGroups
             .Select(group =>
             {
@@ -115,17 +115,17 @@ internal static class BendViewer
                 // Uses the detected group of the first tagged element that has one, and falls back
                 // to the tagged elements themselves. Example: tagged ids 10 and 11, with 11 in
                 // detected group {11, 12, 13}, give {11, 12, 13}.
-                IReadOnlyCollection<ElementId>? detectedPipeIds = elementIds
+                IReadOnlyCollection<ElementId>? detectedGroupIds = elementIds
                     .Select(id => groupByElement.TryGetValue(id, out IReadOnlyCollection<ElementId>? ids) ? ids : null)
                     .FirstOrDefault(resolved => resolved is not null)
                     ?? elementIds;
 
                 double elongationInches = elongationEnabled
-                    ? ElongationService.CalculateGroupElongationInches(document, detectedPipeIds, settings!)
+                    ? ElongationService.CalculateGroupElongationInches(document, detectedGroupIds, settings!)
                     : 0;
 
                 double lengthFeet = ElongationService.ToStockLengthFeet(
-                    lengthService.CalculateOverallLengthFeet(document, detectedPipeIds),
+                    lengthService.CalculateOverallLengthFeet(document, detectedGroupIds),
                     elongationInches);
 
                 // The run id is the first non-blank run text among the tagged elements, in
@@ -136,8 +136,8 @@ internal static class BendViewer
                     ?? string.Empty;
 
                 // Example: ids 13, 11, 12, 11 become "11, 12, 13".
-                string pipeIds = string.Join(", ", detectedPipeIds.Select(id => id.Value).Distinct().OrderBy(value => value));
-                return new BendIdGeneratedRow(group.Key, lengthFeet, elongationInches, runId, pipeIds);
+                string elementIdsText = string.Join(", ", detectedGroupIds.Select(id => id.Value).Distinct().OrderBy(value => value));
+                return new BendIdGeneratedRow(group.Key, lengthFeet, elongationInches, runId, elementIdsText);
             })
             .OrderBy(row => row.BendId, StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -159,6 +159,6 @@ internal static class BendViewer
             return string.Empty;
         }
 
-        return parameter!.AsString() ?? string.Empty;
+        return parameter.AsString() ?? string.Empty;
     }
 }

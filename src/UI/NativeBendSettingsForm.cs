@@ -542,7 +542,7 @@ namespace alleBex.BendId.Integration.UI
             // The rounding increment falls back to 1/32 in when the stored value is zero or
             // negative. That inch value is divided by 12, giving 0.0026042 ft, before it is
             // formatted.
-            _elongationRoundingTextBox = CreateElongationCoefficientInputs(442, true, "Rounding", LengthText.FormatFeetAsFractionalInches((settings.ElongationRoundingIncrementInches > 0 ? settings.ElongationRoundingIncrementInches : (1.0 / 32.0)) / 12.0, 64), "Output rounding increment in inches. Default 1/32\".");
+            _elongationRoundingTextBox = CreateElongationCoefficientInputs(442, true, "Rounding", LengthText.FormatFeetAsFractionalInches((settings.ElongationRoundingIncrementInches > 0 ? settings.ElongationRoundingIncrementInches : BendIdSettings.DefaultElongationRoundingIncrementInches) / 12.0, 64), "Output rounding increment in inches. Default 1/32\".");
             elongationControls.Add(new Label
             {
                 Left = 16,
@@ -854,7 +854,7 @@ namespace alleBex.BendId.Integration.UI
             double elongationFixedValueInches = 0.0, elongationA0 = 0.0, elongationA1 = 0.0, elongationB0 = 0.0, elongationB1 = 0.0;
             // These defaults are placeholders. A value is written to _settings only by the branch
             // that parsed it, so a default from an unused branch never reaches the settings.
-            double emtFactor = 1.0, imcFactor = 1.0, rmcFactor = 1.0, sizeFactor = 1.0, machineFactor = 1.0, roundingInches = 1.0 / 32.0;
+            double emtFactor = 1.0, imcFactor = 1.0, rmcFactor = 1.0, sizeFactor = 1.0, machineFactor = 1.0, roundingInches = BendIdSettings.DefaultElongationRoundingIncrementInches;
             // When elongation is off, none of its inputs are checked. Apply can then succeed even
             // if those boxes contain text that would not parse.
             if (_elongationEnabledCheckBox.Checked)
