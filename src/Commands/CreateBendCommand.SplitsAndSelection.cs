@@ -10,7 +10,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using alleBex.BendId.Integration.Core;
 using alleBex.BendId.Integration.Selection;
-using ConduitFitting = Autodesk.Revit.DB.FamilyInstance;
 
 namespace alleBex.BendId.Integration.Commands
 {
@@ -70,8 +69,8 @@ namespace alleBex.BendId.Integration.Commands
             Document document,
             ElementId unionId)
         {
-            ConduitFitting? fitting =
-                document.GetElement(unionId) as ConduitFitting;
+            FamilyInstance? fitting =
+                document.GetElement(unionId) as FamilyInstance;
 
             if (fitting is null)
             {
@@ -170,7 +169,7 @@ namespace alleBex.BendId.Integration.Commands
                 return false;
             }
 
-            ConduitFitting union;
+            FamilyInstance union;
 
             try
             {
@@ -588,7 +587,7 @@ namespace alleBex.BendId.Integration.Commands
                     });
 
                 var fittingIds = componentIds
-                    .Where(id => document.GetElement(id) is ConduitFitting)
+                    .Where(id => document.GetElement(id) is FamilyInstance)
                     .Select(id => id.Value);
 
                 DiagnosticsLogger.Log(
