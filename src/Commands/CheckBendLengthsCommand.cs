@@ -223,7 +223,7 @@ internal sealed class CheckBendLengthsCommand : IExternalCommand
             parameter => parameter.StorageType == StorageType.Double && IsLengthParameter(parameter));
     }
 
-    private static bool IsLengthParameter(Autodesk.Revit.DB.Parameter parameter)
+    private static bool IsLengthParameter(Parameter parameter)
     {
         try
         {
@@ -237,7 +237,7 @@ internal sealed class CheckBendLengthsCommand : IExternalCommand
 
     private static IReadOnlyList<string> CollectParameterNames(
         Document document,
-        Func<Autodesk.Revit.DB.Parameter, bool> include)
+        Func<Parameter, bool> include)
     {
         SortedSet<string> names = new(StringComparer.OrdinalIgnoreCase);
 
@@ -256,7 +256,7 @@ internal sealed class CheckBendLengthsCommand : IExternalCommand
 
             foreach (Element element in sampled)
             {
-                foreach (Autodesk.Revit.DB.Parameter parameter in element.Parameters)
+                foreach (Parameter parameter in element.Parameters)
                 {
                     if (!include(parameter))
                     {
